@@ -1,0 +1,59 @@
+// Stand-in for Unity's sprites and textures: sizes and pixels are held, nothing is drawn.
+namespace UnityEngine
+{
+    public sealed class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Vector2 pivot { get; private set; }
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
+            => new Sprite { texture = texture, rect = rect, pivot = pivot };
+    }
+}
+
+namespace UnityEngine
+{
+    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+
+    public class Texture : Object
+    {
+        public int width { get; protected set; }
+        public int height { get; protected set; }
+        public FilterMode filterMode { get; set; }
+        public TextureWrapMode wrapMode { get; set; }
+    }
+
+    public sealed class Texture2D : Texture
+    {
+        internal Color32[] pixels;
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { Resize(width, height); }
+
+        internal void Resize(int w, int h) { width = w; height = h; pixels = new Color32[w * h]; }
+        public void SetPixels32(Color32[] colors) { pixels = (Color32[])colors.Clone(); }
+        public void SetPixel(int x, int y, Color color) { pixels[y * width + x] = color; }
+        public Color GetPixel(int x, int y) => pixels[y * width + x];
+        public void Apply() { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+    }
+
+    public static class ImageConversion
+    {
+        /// <summary>Reads a PNG's size from its header; anything else is not an image.</summary>
+        public static bool LoadImage(Texture2D tex, byte[] data)
+        {
+            byte[] signature = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A };
+            if (data == null || data.Length < 24) return false;
+            for (int i = 0; i < 8; i++) if (data[i] != signature[i]) return false;
+            int w = data[16] << 24 | data[17] << 16 | data[18] << 8 | data[19];
+            int h = data[20] << 24 | data[21] << 16 | data[22] << 8 | data[23];
+            tex.Resize(w, h);
+            return true;
+        }
+    }
+}
