@@ -23,7 +23,7 @@ using UnityEngine.UI;
 namespace SortByQoL
 {
     // The item marks: what they are, how they are saved, how they are drawn and how they are set.
-    internal static class Marks
+    internal static partial class Marks
     {
         /// <summary>
         /// The order matters: the value indexes Colours and the triangle arrays, and odd values are
@@ -112,6 +112,7 @@ namespace SortByQoL
             Read(player, KeepKey, keep);
             Read(player, NoUseKey, noUse);
             Read(player, TrashKey, trash);
+            Read(player, SlotKey, slots);
             // A character saved before the keep list existed keeps its favourites.
             if (player.m_customData != null && !player.m_customData.ContainsKey(KeepKey))
             {

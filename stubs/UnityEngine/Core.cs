@@ -136,6 +136,8 @@ namespace UnityEngine
         }
     }
 
+    public class ScriptableObject : Object { }
+
     public sealed class Coroutine { }
 
     public class YieldInstruction { }
