@@ -8,7 +8,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SortByQoL.Core;
 
 namespace SortByQoL.Loot {
 	// Per-character lists. -1 = filter off; 0..2 = active loot profile.

@@ -142,7 +142,7 @@ public class ZNet : MonoBehaviour
     public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake()
+    public void Awake()
     {
         instance = this;
         ZDOMan.instance = new ZDOMan();
@@ -202,7 +202,7 @@ public class ZNetScene : MonoBehaviour
     public ZNetView FindInstance(ZDO zdo) => m_instances.TryGetValue(zdo, out ZNetView view) ? view : null;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void OnDestroy() { if (instance == this) instance = null; }
+    public void OnDestroy() { if (instance == this) instance = null; }
 }
 
 public enum GlobalKeys { NoCraftCost, NoBuildCost, WorldLevel }
@@ -215,7 +215,7 @@ public class ZoneSystem : MonoBehaviour
     private void Awake() { instance = this; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Start() { }
+    public void Start() { }
 
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key.ToString());

@@ -134,7 +134,7 @@ public class Player : Humanoid
     public void OnSpawned(bool spawnValkyrie) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Update()
+    public void Update()
     {
         if (m_localPlayer != this) return;
         AutoPickup(Time.deltaTime);
