@@ -86,6 +86,7 @@ namespace UnityEngine
         public string tag { get => owner.tag; set => owner.tag = value; }
         public T GetComponent<T>() => owner.GetComponent<T>();
         public Component GetComponent(Type type) => owner.GetComponent(type);
+        public Component GetComponent(string type) => owner.GetComponents<Component>().FirstOrDefault(c => c.GetType().Name == type);
         public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => owner.GetComponentsInChildren<T>();
@@ -137,6 +138,13 @@ namespace UnityEngine
     }
 
     public class ScriptableObject : Object { }
+
+    public class Animator : Behaviour
+    {
+        private readonly Dictionary<string, bool> bools = new Dictionary<string, bool>();
+        public bool GetBool(string name) => bools.TryGetValue(name, out bool v) && v;
+        public void SetBool(string name, bool value) { bools[name] = value; }
+    }
 
     public sealed class Coroutine { }
 

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
+using TMPro;
 using UnityEngine.UI;
 
 public class UIInputHandler : MonoBehaviour
@@ -19,10 +20,32 @@ public class UIGroupHandler : MonoBehaviour
 
 public class UITooltip : MonoBehaviour
 {
+    public GameObject m_tooltipPrefab;
+    public string m_text = "";
+    public string m_topic = "";
+    public static void HideTooltip() { }
 }
 
-public class InventoryElement
+/// <summary>One row of the recipe list: the recipe, the item it upgrades, whether it can be made
+/// now, and the row's object.</summary>
+public struct RecipeDataPair
 {
+    public Recipe Recipe { get; set; }
+    public ItemDrop.ItemData ItemData { get; set; }
+    public GameObject InterfaceElement { get; set; }
+    public bool CanCraft { get; set; }
+    public int Variant { get; set; }
+}
+
+public class SplitDialog : MonoBehaviour
+{
+}
+
+public class InventoryElement : MonoBehaviour
+{
+    public Image m_icon;
+    public Image m_queued;
+    public Vector2i m_pos;
 }
 
 public class InventoryGrid : MonoBehaviour
@@ -32,6 +55,14 @@ public class InventoryGrid : MonoBehaviour
     public UIGroupHandler m_uiGroup;
     public Vector2i m_selected;
     public readonly List<InventoryElement> m_elements = new List<InventoryElement>();
+    public GameObject m_elementPrefab;
+
+    public Inventory GetInventory() => m_inventory;
+    public Vector2i GetButtonPos(GameObject go)
+    {
+        InventoryElement element = m_elements.FirstOrDefault(e => e.gameObject == go);
+        return element != null ? element.m_pos : new Vector2i(-1, -1);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem)
@@ -70,19 +101,47 @@ public class InventoryGui : MonoBehaviour
     public ItemDrop.ItemData m_dragItem;
     public Inventory m_dragInventory;
     public int m_dragAmount = 1;
-    public List<KeyValuePair<Recipe, ItemDrop.ItemData>> m_availableRecipes = new List<KeyValuePair<Recipe, ItemDrop.ItemData>>();
+    public List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
     public float m_recipeListBaseSize = 64f;
+    public float m_recipeListSpace = 30f;
+    public RectTransform m_recipeListRoot;
+    public RectTransform m_container;
+    public RectTransform m_player;
+    public RectTransform m_crafting;
+    public RectTransform m_inventoryRoot;
+    public RectTransform m_craftProgressPanel;
+    public Button m_craftButton;
+    public Button m_takeAllButton;
+    public Button m_stackAllButton;
+    public SplitDialog m_splitDialog;
+    public Animator m_animator;
+    public TextMeshProUGUI m_recipeDecription;
+    public TextMeshProUGUI m_recipeName;
+    public RecipeDataPair m_selectedRecipe;
+    public Recipe m_craftRecipe;
+    public ItemDrop.ItemData m_craftUpgradeItem;
+    public int m_craftVariant;
+    public int m_selectedVariant;
+    public float m_craftTimer = -1f;
+    public bool m_multiCrafting;
+    public int m_multiCraftAmount = 1;
+    private bool visible;
+    private bool craftTab = true;
 
     private void Awake() { instance = this; }
+
+    public static bool IsVisible() => instance != null && instance.visible;
+    public bool InCraftTab() => craftTab;
+    public void UpdateCraftingPanel(bool focusView = false) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Show(Container container, int activeGroup = 1) { m_currentContainer = container; }
+    public void Show(Container container, int activeGroup = 1) { m_currentContainer = container; visible = true; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Hide() { m_currentContainer = null; }
+    public void Hide() { m_currentContainer = null; visible = false; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateContainer(Player player) { }
@@ -132,6 +191,8 @@ public class InventoryGui : MonoBehaviour
 public class Hud : MonoBehaviour
 {
     public static Hud instance;
+    public GameObject m_rootObject;
+    public TextMeshProUGUI m_hoverName;
 
     private void Awake() { instance = this; }
 

@@ -80,6 +80,8 @@ public class ItemDrop : MonoBehaviour
         public Vector2i m_gridPos;
         public GameObject m_dropPrefab;
         public long m_crafterID;
+        public bool m_cheated;
+        public int m_worldLevel;
         public string m_crafterName = "";
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
 
@@ -140,7 +142,7 @@ public class Inventory
     public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)
         => m_inventory.FirstOrDefault(i => Matches(i, name, quality, isPrefabName));
     public bool HaveItem(string name, bool matchWorldLevel = true) => m_inventory.Any(i => i.m_shared.m_name == name);
-    public List<ItemDrop.ItemData> GetWornItems() => m_inventory.Where(i => i.m_shared.m_useDurability && i.m_durability < i.GetMaxDurability()).ToList();
+    public void GetWornItems(List<ItemDrop.ItemData> worn) { worn.AddRange(m_inventory.Where(i => i.m_shared.m_useDurability && i.m_durability < i.GetMaxDurability())); }
     public int GetEmptySlots() => width * height - m_inventory.Count;
 
     private static bool Matches(ItemDrop.ItemData item, string name, int quality, bool isPrefabName)
@@ -266,6 +268,8 @@ public class Inventory
     }
 
     public void Changed() { m_onChanged?.Invoke(); }
+    public void Changed(bool a, bool b) { Changed(); }
+    public void UpdateTotalWeight() { }
 }
 
 public class ObjectDB : MonoBehaviour
@@ -307,11 +311,17 @@ public class Piece : MonoBehaviour
         public int m_amountPerLevel = 1;
         public int m_extraAmountOnlyOneIngredient;
         public bool m_recover = true;
+        public bool m_upgraderResource;
         public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 
     public string m_name = "";
+    public string m_dlc = "";
+    public Sprite m_icon;
+    public bool m_placedByPlayer = true;
     public CraftingStation m_craftingStation;
+    public bool IsPlacedByPlayer() => m_placedByPlayer;
+    public string FreeBuildKey() => "NoBuildCost";
     public Requirement[] m_resources = new Requirement[0];
 }
 
@@ -319,6 +329,10 @@ public class CraftingStation : MonoBehaviour
 {
     public string m_name = "";
     public float m_rangeBuild = 20f;
+    public bool m_canRepair = true;
+    public bool m_upgrader;
+    public EffectList m_repairItemDoneEffects = new EffectList();
+    public bool CheckUsable(Player player, bool showMessage) => true;
     public static readonly List<CraftingStation> m_allStations = new List<CraftingStation>();
 
     private void Awake() { m_allStations.Add(this); }
@@ -326,6 +340,11 @@ public class CraftingStation : MonoBehaviour
     public int GetLevel() => 1;
     public static bool HaveBuildStationInRange(string name, Vector3 point)
         => m_allStations.Any(s => s.m_name == name && Vector3.Distance(s.transform.position, point) <= s.m_rangeBuild);
+}
+
+public class EffectList
+{
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1) => new GameObject[0];
 }
 
 public static class StringExtensionMethods

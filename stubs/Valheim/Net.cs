@@ -205,7 +205,7 @@ public class ZNetScene : MonoBehaviour
     public void OnDestroy() { if (instance == this) instance = null; }
 }
 
-public enum GlobalKeys { NoCraftCost, NoBuildCost, WorldLevel }
+public enum GlobalKeys { NoCraftCost, NoBuildCost, WorldLevel, NoWorkbench }
 
 public class ZoneSystem : MonoBehaviour
 {

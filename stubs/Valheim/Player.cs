@@ -42,6 +42,16 @@ public class Character : MonoBehaviour
 public class Humanoid : Character
 {
     public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    public GameObject[] m_defaultItems = new GameObject[0];
+    public GameObject[] m_randomWeapon = new GameObject[0];
+    public GameObject[] m_randomArmor = new GameObject[0];
+    public GameObject[] m_randomShield = new GameObject[0];
+    public ItemSet[] m_randomSets = new ItemSet[0];
+    public RandomItem[] m_randomItems = new RandomItem[0];
+    public ItemDrop m_unarmedWeapon;
+
+    public class ItemSet { public string m_name = ""; public GameObject[] m_items = new GameObject[0]; }
+    public class RandomItem { public GameObject m_prefab; public float m_chance = 0.5f; }
     public ItemDrop.ItemData m_rightItem;
 
     public Inventory GetInventory() => m_inventory;
@@ -94,6 +104,7 @@ public class Player : Humanoid
     public bool m_teleporting;
     public bool m_craftTab = true;
     public long m_playerID = 1;
+    public HashSet<string> m_knownMaterial = new HashSet<string>();
 
     /// <summary>Every message shown to this player, oldest first.</summary>
     public readonly List<string> Messages = new List<string>();
@@ -195,6 +206,15 @@ public class Player : Humanoid
         }
         return true;
     }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1)
+    {
+        if (recipe.m_craftingStation != null && (m_currentStation == null || m_currentStation.m_name != recipe.m_craftingStation.m_name)) return false;
+        return NoCostCheat() || HaveRequirementItems(recipe, discover, qualityLevel, amount);
+    }
+
+    public bool IsKnownMaterial(string name) => m_knownMaterial.Contains(name);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HaveRequirementItems(Recipe piece, bool discover, int qualityLevel, int amount = 1)

@@ -11,12 +11,20 @@ public class Container : MonoBehaviour
     public ZNetView m_nview;
     public Inventory m_inventory = new Inventory("Chest", null, 5, 2);
     public Vagon m_wagon;
+    public Piece m_piece;
+    public DropTable m_defaultItems = new DropTable();
+    public bool m_checkGuardStone;
+    public bool m_loading;
     private bool inUse;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake() { m_nview = GetComponent<ZNetView>(); }
 
     public Inventory GetInventory() => m_inventory;
+    public bool IsOwner() => m_nview != null && m_nview.IsOwner();
+    public bool CheckAccess(long playerID) => true;
+    /// <summary>Reads the inventory again from the ZDO; here the inventory is kept in place.</summary>
+    public bool Load() => true;
     public bool IsInUse() => inUse;
     public void SetInUse(bool inUse) { this.inUse = inUse; }
 
@@ -29,38 +37,135 @@ public class Vagon : MonoBehaviour
     public bool InUse() => false;
 }
 
+public class DropTable
+{
+    public class DropData { public GameObject m_item; public int m_stackMin = 1; public int m_stackMax = 1; }
+    public List<DropData> m_drops = new List<DropData>();
+}
+
 public class TombStone : MonoBehaviour
 {
 }
 
-public class Smelter : MonoBehaviour
+/// <summary>A lever or slot on a station that the player uses to add things.</summary>
+public class Switch : MonoBehaviour
 {
-    public ZNetView m_nview;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake() { m_nview = GetComponent<ZNetView>(); }
 }
 
-public class Fireplace : MonoBehaviour
+public class Windmill : MonoBehaviour
 {
-    public ZNetView m_nview;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake() { m_nview = GetComponent<ZNetView>(); }
+    public float m_power = 1f;
+    public float GetPowerOutput() => m_power;
 }
 
-public class CookingStation : MonoBehaviour
+/// <summary>Fuel kept in the ZDO; RPC_AddFuel adds one while there is room.</summary>
+public abstract class FuelStation : MonoBehaviour
 {
     public ZNetView m_nview;
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake() { m_nview = GetComponent<ZNetView>(); }
+    protected void Setup()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_nview.Register("RPC_AddFuel", sender => { if (GetFuel() + 1 <= FuelRoom()) m_nview.GetZDO().Set(ZDOVars.s_fuel, GetFuel() + 1f); });
+    }
+
+    protected abstract float FuelRoom();
+    public float GetFuel() => m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f);
 }
 
-public class ShieldGenerator : MonoBehaviour
+public class Smelter : FuelStation
 {
-    public ZNetView m_nview;
+    public class ItemConversion
+    {
+        public ItemDrop m_from;
+        public ItemDrop m_to;
+    }
+
+    public ItemDrop m_fuelItem;
+    public int m_maxFuel = 3;
+    public int m_maxOre = 10;
+    public int m_fuelPerProduct = 1;
+    public float m_secPerProduct = 10f;
+    public List<ItemConversion> m_conversion = new List<ItemConversion>();
+    public Switch m_addOreSwitch;
+    public Switch m_addWoodSwitch;
+    public float m_addedOreTime;
+    public float m_addOreAnimationDuration;
+    public Windmill m_windmill;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Start() { m_nview = GetComponent<ZNetView>(); }
+    private void Awake()
+    {
+        Setup();
+        m_nview.Register<string, bool>("RPC_AddOre", (sender, name, cheated) =>
+        {
+            if (IsItemAllowed(name) && GetQueueSize() < m_maxOre) m_nview.GetZDO().Set(ZDOVars.s_queued, GetQueueSize() + 1);
+        });
+    }
+
+    protected override float FuelRoom() => m_maxFuel;
+    public int GetQueueSize() => m_nview.GetZDO().GetInt(ZDOVars.s_queued, 0);
+    public bool IsItemAllowed(string name) => m_conversion.Any(c => c.m_from != null && c.m_from.gameObject.name == name);
+    public void SetAnimation(bool active) { }
+}
+
+public class Fireplace : FuelStation
+{
+    public ItemDrop m_fuelItem;
+    public float m_maxFuel = 10f;
+    public float m_secPerFuel = 3f;
+    public bool m_canRefill = true;
+    public bool m_infiniteFuel;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() { Setup(); }
+
+    protected override float FuelRoom() => m_maxFuel;
+}
+
+public class CookingStation : FuelStation
+{
+    public ItemDrop m_fuelItem;
+    public int m_maxFuel = 10;
+    public int m_secPerFuel = 5000;
+    public bool m_useFuel;
+    public bool m_requireFire;
+    public Transform[] m_slots = new Transform[0];
+    public List<Smelter.ItemConversion> m_conversion = new List<Smelter.ItemConversion>();
+    public Switch m_addFoodSwitch;
+    public Switch m_addFuelSwitch;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        Setup();
+        m_nview.Register<string, bool>("RPC_AddItem", (sender, name, cheated) =>
+        {
+            int slot = GetFreeSlot();
+            if (IsItemAllowed(name) && slot >= 0) m_nview.GetZDO().Set("slot" + slot, name);
+        });
+    }
+
+    protected override float FuelRoom() => m_maxFuel;
+    public int GetFreeSlot()
+    {
+        for (int i = 0; i < m_slots.Length; i++)
+            if (m_nview.GetZDO().GetString("slot" + i, "") == "") return i;
+        return -1;
+    }
+    public bool HaveDoneItem() => false;
+    public bool IsFireLit() => !m_requireFire;
+    public bool IsItemAllowed(string name) => m_conversion.Any(c => c.m_from != null && c.m_from.gameObject.name == name);
+}
+
+public class ShieldGenerator : FuelStation
+{
+    public List<ItemDrop> m_fuelItems = new List<ItemDrop>();
+    public int m_maxFuel = 10;
+    public Switch m_addFuelSwitch;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Start() { Setup(); }
+
+    protected override float FuelRoom() => m_maxFuel;
 }
