@@ -14,6 +14,15 @@ namespace TMPro
     public class TMP_FontAsset : Object
     {
         public Material material { get; set; }
+        public Texture2D atlasTexture { get; set; }
+        /// <summary>The characters the font holds; null holds every character.</summary>
+        public string characters;
+        public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false) => characters == null || characters.IndexOf(character) >= 0;
+    }
+
+    public static class TMP_Settings
+    {
+        public static TMP_FontAsset defaultFontAsset { get; set; }
     }
 
     public class TMP_Text : Graphic
@@ -34,7 +43,12 @@ namespace TMPro
         public void ForceMeshUpdate() { }
     }
 
-    public class TextMeshProUGUI : TMP_Text { }
+    public class TextMeshProUGUI : TMP_Text
+    {
+        public Color32 outlineColor { get; set; }
+        public float outlineWidth { get; set; }
+        public Bounds textBounds => new Bounds(Vector3.zero, new Vector3(fontSize * 0.5f * text.Length, preferredHeight, 0));
+    }
 
     public class TMP_InputField : Selectable
     {
@@ -53,6 +67,12 @@ namespace TMPro
         public Color caretColor { get; set; }
         public Color selectionColor { get; set; }
         public bool isFocused { get; private set; }
+        public bool customCaretColor { get; set; }
+        public bool onFocusSelectAll { get; set; } = true;
+        public bool restoreOriginalTextOnEscape { get; set; } = true;
+        public bool richText { get; set; } = true;
+        public bool wasCanceled { get; private set; }
+        public void DeactivateInputField(bool clearSelection) { DeactivateInputField(); }
         public void SetTextWithoutNotify(string value) { current = value ?? ""; }
         public void ActivateInputField() { isFocused = true; }
         public void DeactivateInputField() { if (!isFocused) return; isFocused = false; onEndEdit.Invoke(current); }

@@ -88,6 +88,8 @@ namespace UnityEngine
             return default(T);
         }
 
+        public T GetComponentInParent<T>(bool includeInactive) => GetComponentInParent<T>();
+
         public static GameObject Find(string name) => Live.OfType<GameObject>().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
 
         internal override void OnDestroyed()
@@ -140,6 +142,8 @@ namespace UnityEngine
         public Quaternion rotation { get; set; } = Quaternion.identity;
         public Quaternion localRotation { get => rotation; set => rotation = value; }
         public Vector3 localScale { get; set; } = Vector3.one;
+        public Vector3 lossyScale => parentValue == null ? localScale : new Vector3(parentValue.lossyScale.x * localScale.x, parentValue.lossyScale.y * localScale.y, parentValue.lossyScale.z * localScale.z);
+        public Vector3 InverseTransformPoint(Vector3 point) => point - position;
         public Vector3 eulerAngles { get; set; }
         public Vector3 forward => Vector3.forward;
         public Vector3 right => Vector3.right;

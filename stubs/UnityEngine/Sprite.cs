@@ -6,15 +6,35 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
+        public Vector4 border { get; private set; }
+        public Rect textureRect => rect;
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
             => new Sprite { texture = texture, rect = rect, pivot = pivot };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
+            => new Sprite { texture = texture, rect = rect, pivot = pivot, border = border };
     }
 }
 
 namespace UnityEngine
 {
+    public enum SpriteMeshType { FullRect, Tight }
+
+    /// <summary>A texture that can be drawn into; the active one is what ReadPixels reads.</summary>
+    public sealed class RenderTexture : Texture
+    {
+        internal Texture source;
+        public static RenderTexture active { get; set; }
+        public static RenderTexture GetTemporary(int width, int height) => new RenderTexture { width = width, height = height };
+        public static void ReleaseTemporary(RenderTexture texture) { }
+    }
+
+    public static class Graphics
+    {
+        public static void Blit(Texture source, RenderTexture dest) { dest.source = source; }
+    }
+
     public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp }
@@ -38,7 +58,17 @@ namespace UnityEngine
         public void SetPixels32(Color32[] colors) { pixels = (Color32[])colors.Clone(); }
         public void SetPixel(int x, int y, Color color) { pixels[y * width + x] = color; }
         public Color GetPixel(int x, int y) => pixels[y * width + x];
+        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
+        /// <summary>Copies a region of the active render texture's source into this texture.</summary>
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            if (RenderTexture.active?.source is Texture2D from)
+                for (int y = 0; y < (int)source.height && y + destY < height; y++)
+                    for (int x = 0; x < (int)source.width && x + destX < width; x++)
+                        pixels[(y + destY) * width + x + destX] = from.pixels[((int)source.y + y) * from.width + (int)source.x + x];
+        }
         public void Apply() { }
+        public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 

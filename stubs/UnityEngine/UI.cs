@@ -15,8 +15,13 @@ namespace UnityEngine
 
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 
+    [Flags]
+    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
+
     public sealed class Canvas : Behaviour
     {
+        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
+        public Canvas rootCanvas { get { Canvas root = this; for (Transform t = transform.parent; t != null; t = t.parent) { Canvas c = t.GetComponent<Canvas>(); if (c != null) root = c; } return root; } }
         public RenderMode renderMode { get; set; }
         public bool overrideSorting { get; set; }
         public int sortingOrder { get; set; }
@@ -133,6 +138,7 @@ namespace UnityEngine.UI
         public FillMethod fillMethod { get; set; }
         public float fillAmount { get; set; } = 1f;
         public bool preserveAspect { get; set; }
+        public float pixelsPerUnitMultiplier { get; set; } = 1f;
     }
 
     public class Text : Graphic
@@ -159,6 +165,28 @@ namespace UnityEngine.UI
         public Transition transition { get; set; }
         public Navigation navigation { get; set; }
         public Graphic targetGraphic { get; set; }
+        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
+        public SpriteState spriteState { get; set; }
+    }
+
+    public struct ColorBlock
+    {
+        public Color normalColor { get; set; }
+        public Color highlightedColor { get; set; }
+        public Color pressedColor { get; set; }
+        public Color selectedColor { get; set; }
+        public Color disabledColor { get; set; }
+        public float colorMultiplier { get; set; }
+        public float fadeDuration { get; set; }
+        public static ColorBlock defaultColorBlock => new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white, selectedColor = Color.white, disabledColor = Color.white, colorMultiplier = 1f, fadeDuration = 0.1f };
+    }
+
+    public struct SpriteState
+    {
+        public Sprite highlightedSprite { get; set; }
+        public Sprite pressedSprite { get; set; }
+        public Sprite selectedSprite { get; set; }
+        public Sprite disabledSprite { get; set; }
     }
 
     public class Button : Selectable, IPointerClickHandler
@@ -195,6 +223,7 @@ namespace UnityEngine.UI
         public Direction direction { get; set; }
         public float value { get; set; }
         public float size { get; set; }
+        public RectTransform handleRect { get; set; }
     }
 
     public class ScrollRect : Behaviour
@@ -210,9 +239,31 @@ namespace UnityEngine.UI
         public Scrollbar verticalScrollbar { get; set; }
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
         public float verticalNormalizedPosition { get; set; } = 1f;
+        public bool inertia { get; set; } = true;
+        public class ScrollRectEvent : UnityEvent<Vector2> { }
+        public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
     }
 
-    public class RectMask2D : Behaviour { }
+    public class RectMask2D : Behaviour { public Vector4 padding { get; set; } }
+
+    public abstract class LayoutGroup : Behaviour { }
+
+    public abstract class BaseMeshEffect : Behaviour { }
+
+    public static class LayoutUtility
+    {
+        /// <summary>The sum of the preferred heights of a rect's active layout children.</summary>
+        public static float GetPreferredHeight(RectTransform rect)
+        {
+            float height = 0f;
+            foreach (Transform child in rect)
+            {
+                LayoutElement element = child.GetComponent<LayoutElement>();
+                if (child.gameObject.activeSelf && element != null) height += Mathf.Max(element.preferredHeight, element.minHeight);
+            }
+            return height;
+        }
+    }
     public class Mask : Behaviour { public bool showMaskGraphic { get; set; } = true; }
     public class GraphicRaycaster : Behaviour { }
 

@@ -39,6 +39,18 @@ public struct RecipeDataPair
 
 public class SplitDialog : MonoBehaviour
 {
+    public Slider m_splitSlider;
+    public TMP_Text m_splitAmount;
+    public TMP_Text m_splitIconName;
+    public Button m_splitOkButton;
+    public Image m_splitIcon;
+    public event Action SplitAccepted;
+    public event Action SplitCanceled;
+
+    public void UpdateIcon(Sprite icon, string name) { if (m_splitIcon != null) m_splitIcon.sprite = icon; m_splitIconName.text = name; }
+    /// <summary>The host presses OK or Cancel.</summary>
+    public void OnOk() { SplitAccepted?.Invoke(); }
+    public void OnCancel() { SplitCanceled?.Invoke(); }
 }
 
 public class InventoryElement : MonoBehaviour
