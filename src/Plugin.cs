@@ -56,6 +56,10 @@ namespace SortByQoL
         internal static ConfigEntry<float> AutofillRange;
         internal static ConfigEntry<float> AutofillSeconds;
         internal static ConfigEntry<int> StackTimes;
+        internal static ConfigEntry<bool> StacksOn;
+        internal static ConfigEntry<bool> PickupListOn;
+        internal static ConfigEntry<float> PickupListX;
+        internal static ConfigEntry<float> PickupListY;
         internal static ConfigEntry<KeyboardShortcut> QuickStackKey;
         internal static ConfigEntry<KeyboardShortcut> RestockKey;
         internal static ConfigEntry<KeyboardShortcut> SortKey;
@@ -364,6 +368,18 @@ namespace SortByQoL
                 "LootFilter", true,
                 "The loot filter button of the crafting window; items on the " +
                 "chosen page are not picked up by walking over them.");
+            StacksOn = Config.Bind("Stacks",
+                "LargerStacks", true,
+                "Stacks hold StackMultiplier times the game's number.");
+            PickupListOn = Config.Bind("PickupList",
+                "PickupList", true,
+                "Picked-up items are listed on the screen for a while.");
+            PickupListX = Config.Bind("PickupList",
+                "PickupListX", 0f,
+                "How far right of its place the pickup list stands.");
+            PickupListY = Config.Bind("PickupList",
+                "PickupListY", 0f,
+                "How far above its place the pickup list stands.");
         }
 
         /// <summary>

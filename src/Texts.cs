@@ -63,6 +63,13 @@ internal static class Texts
     internal static string FavouriteHint => T("Will not be quick stacked, sorted,\nstore all'd or trashed", "Ulubione - nie będzie przenoszone, sortowane,\nlub niszczone");
     internal static string ThroughInventory => T("Someone else holds this chest: move it through your inventory", "Ktoś inny trzyma tę skrzynię: przełóż przez swój ekwipunek");
     internal static string TrashHint => T("Can be quick trashed", "Może być szybko usunięty");
+    internal static string CantDropFavourite => T("Can't drop a favorited item!", "Nie można wyrzucić ulubionego przedmiotu!");
+    internal static string KeptBack(string name) => string.Format(T("{0} is kept back", "{0} jest zatrzymany"), name);
+    internal static string MarkFavourite => T("Favorite", "Ulubiony");
+    internal static string MarkKeep => T("Keep", "Zatrzymaj");
+    internal static string MarkNoUse => T("Don't use", "Nie używaj");
+    internal static string MarkLoot => T("Don't pick up", "Nie podnoś");
+    internal static string MarkDestroy => T("Destroy", "Zniszcz");
     /// <summary>
     /// The singular day word is used only for exactly 1, so LastsFor(1, 3) gives "Lasts: 1 day 3 h"
     /// and LastsFor(0, 3) uses "days".

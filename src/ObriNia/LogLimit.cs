@@ -18,7 +18,7 @@ namespace ObriNia
 
         private static readonly Dictionary<string, Seen> seen = new Dictionary<string, Seen>();
 
-        internal static void Warn(ManualLogSource log, string key, string message)
+        internal static void Warn(this ManualLogSource log, string key, string message)
         {
             float now = Time.realtimeSinceStartup;
             if (seen.TryGetValue(key, out Seen last) && now - last.At < Every)
