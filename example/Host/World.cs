@@ -1,0 +1,145 @@
+/*
+ * The host's part: points BepInEx's paths at a folder, builds a small world (the player with an
+ * inventory, a chest near a workbench, a smelter, items and recipes in ObjectDB, the inventory
+ * window and the console), loads the plug-in through the Chainloader and ticks frames.
+ */
+using System.IO;
+using BepInEx.Bootstrap;
+using SortByQoL;
+using UnityEngine;
+
+namespace Host
+{
+    public sealed class World
+    {
+        public Player Player;
+        public Container Chest;
+        public CraftingStation Workbench;
+        public Smelter Smelter;
+        public InventoryGui Gui;
+        public Console Console;
+        public SortByQoLPlugin Plugin;
+
+        public static ItemDrop Item(string name, ItemDrop.ItemData.ItemType type, int maxStack)
+        {
+            var go = new GameObject(name);
+            var drop = go.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
+            drop.m_itemData.m_shared.m_itemType = type;
+            drop.m_itemData.m_shared.m_maxStackSize = maxStack;
+            drop.m_itemData.m_dropPrefab = go;
+            drop.m_autoPickup = false;
+            go.SetActive(false);
+            ObjectDB.instance.m_items.Add(go);
+            return drop;
+        }
+
+        public static void Give(Inventory inventory, ItemDrop prefab, int amount)
+        {
+            var item = prefab.m_itemData.Clone();
+            item.m_stack = amount;
+            inventory.AddItem(item);
+        }
+
+        /// <summary>Builds the world under folder and loads the plug-in (create, Awake; Start
+        /// follows on the first frame).</summary>
+        public static World Start(string folder)
+        {
+            BepInEx.Paths.SetRoot(folder);
+            var w = new World();
+            new GameObject("ZNet").AddComponent<ZNet>();
+            new GameObject("ZNetScene").AddComponent<ZNetScene>();
+            new GameObject("ObjectDB").AddComponent<ObjectDB>();
+            w.Console = new GameObject("Console").AddComponent<Console>();
+            var wood = Item("Wood", ItemDrop.ItemData.ItemType.Material, 50);
+            var stone = Item("Stone", ItemDrop.ItemData.ItemType.Material, 50);
+            var copper = Item("CopperOre", ItemDrop.ItemData.ItemType.Material, 50);
+            var coal = Item("Coal", ItemDrop.ItemData.ItemType.Material, 50);
+            var club = Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
+
+            w.Workbench = new GameObject("piece_workbench").AddComponent<CraftingStation>();
+            w.Workbench.m_name = "$piece_workbench";
+            var recipe = new Recipe();
+            recipe.name = "Recipe_Club";
+            recipe.m_item = club;
+            recipe.m_craftingStation = w.Workbench;
+            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = wood, m_amount = 6 } };
+            ObjectDB.instance.m_recipes.Add(recipe);
+
+            var player = new GameObject("Player");
+            player.AddComponent<ZNetView>();
+            w.Player = player.AddComponent<Player>();
+            w.Player.m_knownRecipes.Add(club.m_itemData.m_shared.m_name);
+            Give(w.Player.m_inventory, wood, 20);
+            Give(w.Player.m_inventory, stone, 10);
+            Give(w.Player.m_inventory, coal, 5);
+
+            var chest = new GameObject("piece_chest_wood");
+            chest.transform.position = new Vector3(2f, 0f, 0f);
+            chest.AddComponent<ZNetView>();
+            w.Chest = chest.AddComponent<Container>();
+            Give(w.Chest.m_inventory, stone, 15);
+            Give(w.Chest.m_inventory, copper, 8);
+
+            var smelter = new GameObject("smelter");
+            smelter.transform.position = new Vector3(4f, 0f, 0f);
+            smelter.AddComponent<ZNetView>();
+            w.Smelter = smelter.AddComponent<Smelter>();
+            w.Smelter.m_fuelItem = coal;
+            w.Smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = copper, m_to = copper });
+
+            var gui = new GameObject("InventoryGui");
+            w.Gui = gui.AddComponent<InventoryGui>();
+            w.Gui.m_crafting = Rect("Crafting", gui.transform);
+            w.Gui.m_container = Rect("Container", gui.transform);
+            w.Gui.m_player = Rect("Player", gui.transform);
+            w.Gui.m_recipeListRoot = Rect("RecipeList", w.Gui.m_crafting);
+
+            w.Plugin = Chainloader.Load<SortByQoLPlugin>();
+            return w;
+        }
+
+        private static RectTransform Rect(string name, Transform parent)
+        {
+            var rt = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
+            rt.SetParent(parent, false);
+            return rt;
+        }
+
+        /// <summary>Runs one line of the host's input: `key KeyCode` presses that key for one
+        /// frame, any other line runs in the game's console.</summary>
+        public void Run(string line)
+        {
+            if (line.StartsWith("key ") && System.Enum.TryParse(line.Substring(4).Trim(), out KeyCode key))
+            {
+                Input.Press(key);
+                Engine.Tick();
+            }
+            else Console.TryRunCommand(line);
+        }
+
+        public static void Tick(int frames)
+        {
+            for (int i = 0; i < frames; i++) Engine.Tick();
+        }
+
+        public static void Stop() { Chainloader.Unload(); }
+    }
+
+    public static class Program
+    {
+        public static void Main(string[] args)
+        {
+            string folder = args.Length > 0 ? args[0] : Path.Combine(Directory.GetCurrentDirectory(), "world");
+            World world = World.Start(folder);
+            World.Tick(3);
+            string line;
+            while ((line = System.Console.In.ReadLine()) != null)
+            {
+                if (line.Trim().Length > 0) world.Run(line.Trim());
+                World.Tick(1);
+            }
+            World.Stop();
+        }
+    }
+}
