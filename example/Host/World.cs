@@ -4,6 +4,7 @@
  * window and the console), loads the plug-in through the Chainloader and ticks frames.
  */
 using System.IO;
+using System.Linq;
 using BepInEx.Bootstrap;
 using SortByQoL;
 using UnityEngine;
@@ -94,9 +95,34 @@ namespace Host
             w.Gui.m_container = Rect("Container", gui.transform);
             w.Gui.m_player = Rect("Player", gui.transform);
             w.Gui.m_recipeListRoot = Rect("RecipeList", w.Gui.m_crafting);
+            w.Gui.m_inventoryRoot = Rect("Root", gui.transform);
+            w.Gui.m_craftProgressPanel = Rect("Progress", w.Gui.m_crafting);
+            w.Gui.m_recipeDecription = Rect("Description", w.Gui.m_crafting).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+            w.Gui.m_craftButton = Button("Craft", w.Gui.m_crafting);
+            w.Gui.m_takeAllButton = Button("TakeAll", w.Gui.m_container);
+            w.Gui.m_stackAllButton = Button("StackAll", w.Gui.m_container);
+            w.Gui.m_playerGrid = Grid("PlayerGrid", w.Gui.m_player, w.Player.m_inventory);
+            w.Gui.m_containerGrid = Grid("ContainerGrid", w.Gui.m_container, w.Chest.m_inventory);
+            w.Gui.m_splitDialog = Rect("Split", gui.transform).gameObject.AddComponent<SplitDialog>();
+            new GameObject("Hud").AddComponent<Hud>().m_rootObject = new GameObject("HudRoot", typeof(RectTransform));
 
             w.Plugin = Chainloader.Load<SortByQoLPlugin>();
             return w;
+        }
+
+        private static UnityEngine.UI.Button Button(string name, Transform parent)
+        {
+            var button = Rect(name, parent).gameObject.AddComponent<UnityEngine.UI.Button>();
+            Rect("Text", button.transform).gameObject.AddComponent<TMPro.TextMeshProUGUI>().text = name;
+            return button;
+        }
+
+        private static InventoryGrid Grid(string name, Transform parent, Inventory inventory)
+        {
+            var grid = Rect(name, parent).gameObject.AddComponent<InventoryGrid>();
+            grid.m_uiGroup = grid.gameObject.AddComponent<UIGroupHandler>();
+            grid.m_inventory = inventory;
+            return grid;
         }
 
         private static RectTransform Rect(string name, Transform parent)
@@ -139,7 +165,13 @@ namespace Host
                 if (line.Trim().Length > 0) world.Run(line.Trim());
                 World.Tick(1);
             }
+            int patched = Patched();
             World.Stop();
+            System.Console.WriteLine("[Host] " + Engine.Frame + " frames ticked; patched game methods: " + patched
+                + " before the stop, " + Patched() + " after it.");
         }
+
+        /// <summary>The game methods that still carry a patch of any plug-in.</summary>
+        public static int Patched() => HarmonyLib.Harmony.GetAllPatchedMethods().Count(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Count > 0);
     }
 }

@@ -144,43 +144,141 @@ public class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.visible;
     public bool InCraftTab() => craftTab;
-    public void UpdateCraftingPanel(bool focusView = false) { }
+
+    /// <summary>Lists the known recipes that the player's station, or the bare hands, can make.</summary>
+    public void UpdateCraftingPanel(bool focusView = false)
+    {
+        Player player = Player.m_localPlayer;
+        CraftingStation station = player.GetCurrentCraftingStation();
+        UpdateRecipeList(ObjectDB.instance.m_recipes.Where(r => r.m_enabled && r.m_item != null && player.IsRecipeKnown(r.m_item.m_itemData.m_shared.m_name)
+            && (r.m_craftingStation == null || station != null && r.m_craftingStation.m_name == station.m_name)).ToList());
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() { }
+    public void Update()
+    {
+        Player player = Player.m_localPlayer;
+        if (!visible || player == null) return;
+        UpdateContainer(player);
+        UpdateRecipe(player, Time.deltaTime);
+        UpdateItemDrag();
+        m_playerGrid?.UpdateInventory(player.GetInventory(), player, m_dragItem);
+        if (m_currentContainer != null) m_containerGrid?.UpdateInventory(m_currentContainer.GetInventory(), player, m_dragItem);
+    }
+
+    /// <summary>Opens the window, with the container when one is given, and lists the recipes.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Show(Container container, int activeGroup = 1)
+    {
+        m_currentContainer = container;
+        container?.SetInUse(true);
+        visible = true;
+        m_container.gameObject.SetActive(container != null);
+        UpdateCraftingPanel();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Show(Container container, int activeGroup = 1) { m_currentContainer = container; visible = true; }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Hide() { m_currentContainer = null; visible = false; }
+    public void Hide()
+    {
+        m_currentContainer?.SetInUse(false);
+        m_currentContainer = null;
+        visible = false;
+        m_craftTimer = -1f;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateContainer(Player player) { }
 
+    /// <summary>Makes one row per recipe under the list root; a row knows whether the player can make it now.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateRecipeList(List<Recipe> recipes) { }
+    public void UpdateRecipeList(List<Recipe> recipes)
+    {
+        foreach (RecipeDataPair old in m_availableRecipes) Destroy(old.InterfaceElement);
+        m_availableRecipes.Clear();
+        Player player = Player.m_localPlayer;
+        foreach (Recipe recipe in recipes)
+        {
+            GameObject element = new GameObject("RecipeElement", typeof(RectTransform));
+            element.transform.SetParent(m_recipeListRoot, false);
+            new GameObject("QualityLevel", typeof(TextMeshProUGUI)).transform.SetParent(element.transform, false);
+            m_availableRecipes.Add(new RecipeDataPair { Recipe = recipe, InterfaceElement = element, CanCraft = player.HaveRequirements(recipe, false, 1) });
+        }
+        if (m_selectedRecipe.Recipe == null || !m_availableRecipes.Any(r => r.Recipe == m_selectedRecipe.Recipe))
+            m_selectedRecipe = m_availableRecipes.FirstOrDefault();
+    }
 
+    /// <summary>The host picks a row of the recipe list.</summary>
+    public void SetRecipe(int index) { m_selectedRecipe = m_availableRecipes[index]; }
+
+    /// <summary>Shows the selected recipe's cost and runs the craft once its timer is up.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateRecipe(Player player, float dt) { }
+    public void UpdateRecipe(Player player, float dt)
+    {
+        if (m_selectedRecipe.Recipe == null) return;
+        SetupRequirementList(m_selectedRecipe.ItemData != null ? m_selectedRecipe.ItemData.m_quality + 1 : 1, player, true, m_multiCraftAmount);
+        if (m_craftTimer < 0f) return;
+        m_craftTimer += dt;
+        if (m_craftTimer < 0f) return;
+        DoCrafting(player);
+        m_craftTimer = -1f;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateItemDrag() { }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetupRequirementList(int quality, Player player, bool allowedQuality) { }
+    public readonly List<Transform> m_requirementElements = new List<Transform>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality) => true;
+    public void SetupRequirementList(int quality, Player player, bool allowedQuality, int amount)
+    {
+        Piece.Requirement[] needs = m_selectedRecipe.Recipe.m_resources;
+        while (m_requirementElements.Count < needs.Length)
+        {
+            Transform element = new GameObject("RequirementElement", typeof(RectTransform)).transform;
+            new GameObject("res_amount", typeof(TextMeshProUGUI)).transform.SetParent(element, false);
+            m_requirementElements.Add(element);
+        }
+        for (int i = 0; i < needs.Length; i++) SetupRequirement(m_requirementElements[i], needs[i], player, true, quality, amount);
+    }
+
+    /// <summary>Writes the requirement's amount into its element, red when the bag misses it.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality, int craftMultiplier = 1)
+    {
+        if (req.m_resItem == null) return false;
+        TMP_Text amount = elementRoot.Find("res_amount").GetComponent<TMP_Text>();
+        int need = req.GetAmount(quality) * craftMultiplier;
+        amount.text = need.ToString();
+        amount.color = player.GetInventory().CountItems(req.m_resItem.m_itemData.m_shared.m_name) < need ? Color.red : Color.white;
+        return true;
+    }
+
+    /// <summary>Starts crafting the selected recipe when the player can make it.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnCraftPressed()
+    {
+        Player player = Player.m_localPlayer;
+        Recipe recipe = m_selectedRecipe.Recipe;
+        if (recipe == null || !player.HaveRequirements(recipe, false, 1, m_multiCrafting ? m_multiCraftAmount : 1)) return;
+        m_craftRecipe = recipe;
+        m_craftUpgradeItem = m_selectedRecipe.ItemData;
+        m_craftVariant = m_selectedVariant;
+        m_craftTimer = 0f;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnCraftPressed() { }
+    public void OnCraftCancelPressed() { m_craftTimer = -1f; }
 
+    /// <summary>Takes the materials and puts the made item into the bag.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnCraftCancelPressed() { }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void DoCrafting(Player player) { }
+    public void DoCrafting(Player player)
+    {
+        int times = m_multiCrafting ? m_multiCraftAmount : 1;
+        if (m_craftRecipe == null || !player.HaveRequirements(m_craftRecipe, false, 1, times)) return;
+        player.ConsumeResources(m_craftRecipe.m_resources, 1, -1, times);
+        player.GetInventory().AddItem(m_craftRecipe.m_item.gameObject.name, m_craftRecipe.m_amount * times, 1, m_craftVariant, player.GetPlayerID(), player.m_name);
+        UpdateCraftingPanel();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnTakeAll() { }

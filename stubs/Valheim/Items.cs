@@ -187,7 +187,10 @@ public class Inventory
         return true;
     }
 
-    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y)
+    public bool AddItem(ItemDrop.ItemData item, Vector2i pos) => AddItem(item, item.m_stack, pos.x, pos.y);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool reportChange = true)
     {
         amount = Math.Min(amount, item.m_stack);
         ItemDrop.ItemData there = GetItemAt(x, y);
@@ -204,8 +207,71 @@ public class Inventory
             part.m_gridPos = new Vector2i(x, y);
             m_inventory.Add(part);
         }
-        Changed();
+        if (reportChange) Changed();
         return true;
+    }
+
+    /// <summary>Writes every item with its place, as the game saves an inventory into its ZDO.</summary>
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_inventory.Count);
+        foreach (ItemDrop.ItemData item in m_inventory)
+        {
+            pkg.Write(item.m_dropPrefab != null ? item.m_dropPrefab.name.GetStableHashCode() : 0);
+            pkg.Write(item.m_stack);
+            pkg.Write(item.m_durability);
+            pkg.Write(item.m_gridPos.x);
+            pkg.Write(item.m_gridPos.y);
+            pkg.Write(item.m_equipped);
+            pkg.Write(item.m_quality);
+            pkg.Write(item.m_variant);
+            pkg.Write(item.m_crafterID);
+            pkg.Write(item.m_crafterName);
+            pkg.Write(item.m_customData.Count);
+            foreach (KeyValuePair<string, string> pair in item.m_customData) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
+            pkg.Write(item.m_worldLevel);
+        }
+    }
+
+    /// <summary>Replaces the items with the saved ones, each made again from its prefab.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Load(ZPackage pkg)
+    {
+        m_inventory.Clear();
+        for (int n = pkg.ReadInt(); n > 0; n--)
+        {
+            int hash = pkg.ReadInt(), stack = pkg.ReadInt();
+            float durability = pkg.ReadSingle();
+            Vector2i pos = new Vector2i(pkg.ReadInt(), pkg.ReadInt());
+            bool equipped = pkg.ReadBool();
+            int quality = pkg.ReadInt(), variant = pkg.ReadInt();
+            long crafterID = pkg.ReadLong();
+            string crafterName = pkg.ReadString();
+            Dictionary<string, string> data = new Dictionary<string, string>();
+            for (int d = pkg.ReadInt(); d > 0; d--) data[pkg.ReadString()] = pkg.ReadString();
+            AddItem(hash, stack, durability, pos, equipped, quality, variant, crafterID, crafterName, data, pkg.ReadInt(), false);
+        }
+        Changed();
+    }
+
+    /// <summary>Puts a saved item back at its place; its stack is held to the item's stack size.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool AddItem(int prefabHash, int stack, float durability, Vector2i pos, bool equipped, int quality, int variant, long crafterID, string crafterName, Dictionary<string, string> customData, int worldLevel, bool pickedUp)
+    {
+        GameObject prefab = ObjectDB.instance.GetItemPrefab(prefabHash);
+        if (prefab == null) return false;
+        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        item.m_stack = Math.Min(stack, item.m_shared.m_maxStackSize);
+        item.m_durability = durability;
+        item.m_equipped = equipped;
+        item.m_quality = quality;
+        item.m_variant = variant;
+        item.m_crafterID = crafterID;
+        item.m_crafterName = crafterName;
+        item.m_customData = customData;
+        item.m_worldLevel = worldLevel;
+        return AddItem(item, item.m_stack, pos.x, pos.y, false);
     }
 
     /// <summary>Makes an item from its prefab, as the game does for crafting and spawning.</summary>

@@ -89,6 +89,10 @@ public class ZPackage
     public void Write(long value) { writer.Write(value); }
     public void Write(bool value) { writer.Write(value); }
     public void Write(string value) { writer.Write(value); }
+    public void Write(float value) { writer.Write(value); }
+    public float ReadSingle() => reader.ReadSingle();
+    public string GetBase64() => Convert.ToBase64String(stream.ToArray());
+    public ZPackage(string base64) : this() { writer.Write(Convert.FromBase64String(base64)); stream.Position = 0; }
     public void Write(ZDOID id) { writer.Write(id.UserID); writer.Write(id.ID); }
     public int ReadInt() => reader.ReadInt32();
     public long ReadLong() => reader.ReadInt64();

@@ -18,13 +18,36 @@ public class Container : MonoBehaviour
     private bool inUse;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Awake() { m_nview = GetComponent<ZNetView>(); }
+    public void Awake() { m_nview = GetComponent<ZNetView>(); m_inventory.m_onChanged += Save; }
+
+    /// <summary>Keeps the items in the ZDO, as the owner does after every change.</summary>
+    private void Save()
+    {
+        if (m_loading || m_nview == null || !m_nview.IsValid()) return;
+        ZPackage pkg = new ZPackage();
+        m_inventory.Save(pkg);
+        saved = pkg.GetBase64();
+        m_nview.GetZDO().Set("items", saved);
+    }
 
     public Inventory GetInventory() => m_inventory;
     public bool IsOwner() => m_nview != null && m_nview.IsOwner();
     public bool CheckAccess(long playerID) => true;
-    /// <summary>Reads the inventory again from the ZDO; here the inventory is kept in place.</summary>
-    public bool Load() => true;
+    private string saved = "";
+
+    /// <summary>Reads the inventory again from the ZDO when another peer has changed it.</summary>
+    public bool Load()
+    {
+        string items = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString("items") : "";
+        if (items == "" || items == saved) return true;
+        saved = items;
+        m_loading = true;
+        m_inventory.Load(new ZPackage(items));
+        m_loading = false;
+        return true;
+    }
+
+    private void Update() { Load(); }
     public bool IsInUse() => inUse;
     public void SetInUse(bool inUse) { this.inUse = inUse; }
 

@@ -22,5 +22,11 @@ public class ZInput
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool GetButtonDown(string name) => s_pressed.Contains(name);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool GetButtonUp(string name) => false;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool GetButton(string name) => s_pressed.Contains(name);
+
     public static bool IsGamepadActive() => s_gamepad;
 }

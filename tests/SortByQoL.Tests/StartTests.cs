@@ -20,6 +20,8 @@ namespace SortByQoL.Tests
                 Assert.NotNull(world.Gui.m_crafting.Find("SortByQoL_Drawer"));
             }
             finally { World.Stop(); }
+            // OnDestroy removed every patch.
+            Assert.Equal(0, Program.Patched());
         }
     }
 }
