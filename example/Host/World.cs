@@ -15,6 +15,7 @@ namespace Host
     {
         public Player Player;
         public Container Chest;
+        public Container FarChest;
         public CraftingStation Workbench;
         public Smelter Smelter;
         public InventoryGui Gui;
@@ -35,6 +36,34 @@ namespace Host
             return drop;
         }
 
+        private static ItemDrop Weapon(World w, string name, float blunt, ItemDrop material, int amount)
+        {
+            var item = Item(name, ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
+            item.m_itemData.m_shared.m_damages.m_blunt = blunt;
+            item.m_itemData.m_shared.m_useDurability = true;
+            item.m_itemData.m_shared.m_skillType = Skills.SkillType.Clubs;
+            var recipe = new Recipe { name = "Recipe_" + name, m_item = item, m_craftingStation = w.Workbench };
+            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = material, m_amount = amount } };
+            ObjectDB.instance.m_recipes.Add(recipe);
+            w.Player.m_knownRecipes.Add(item.m_itemData.m_shared.m_name);
+            return item;
+        }
+
+        private static Container MakeChest(string name, Vector3 position)
+        {
+            var chest = new GameObject(name);
+            chest.transform.position = position;
+            chest.AddComponent<ZNetView>();
+            return chest.AddComponent<Container>();
+        }
+
+        public static ItemDrop.ItemData Stack(ItemDrop prefab, int amount)
+        {
+            var item = prefab.m_itemData.Clone();
+            item.m_stack = amount;
+            return item;
+        }
+
         public static void Give(Inventory inventory, ItemDrop prefab, int amount)
         {
             var item = prefab.m_itemData.Clone();
@@ -42,12 +71,15 @@ namespace Host
             inventory.AddItem(item);
         }
 
-        /// <summary>Builds the world under folder and loads the plug-in (create, Awake; Start
-        /// follows on the first frame).</summary>
+        /// <summary>Loads the plug-in (create, Awake; Start follows on the first frame) and builds
+        /// the world under folder.</summary>
         public static World Start(string folder)
         {
             BepInEx.Paths.SetRoot(folder);
+            before = new System.Collections.Generic.HashSet<GameObject>(Object.FindObjectsOfType<GameObject>());
             var w = new World();
+            // The loader runs before the world wakes, so the plug-in sees every object wake.
+            w.Plugin = Chainloader.Load<SortByQoLPlugin>();
             new GameObject("ZNet").AddComponent<ZNet>();
             new GameObject("ZNetScene").AddComponent<ZNetScene>();
             new GameObject("ObjectDB").AddComponent<ObjectDB>();
@@ -56,31 +88,32 @@ namespace Host
             var stone = Item("Stone", ItemDrop.ItemData.ItemType.Material, 50);
             var copper = Item("CopperOre", ItemDrop.ItemData.ItemType.Material, 50);
             var coal = Item("Coal", ItemDrop.ItemData.ItemType.Material, 50);
-            var club = Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
 
             w.Workbench = new GameObject("piece_workbench").AddComponent<CraftingStation>();
             w.Workbench.m_name = "$piece_workbench";
-            var recipe = new Recipe();
-            recipe.name = "Recipe_Club";
-            recipe.m_item = club;
-            recipe.m_craftingStation = w.Workbench;
-            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = wood, m_amount = 6 } };
-            ObjectDB.instance.m_recipes.Add(recipe);
-
             var player = new GameObject("Player");
             player.AddComponent<ZNetView>();
             w.Player = player.AddComponent<Player>();
-            w.Player.m_knownRecipes.Add(club.m_itemData.m_shared.m_name);
-            Give(w.Player.m_inventory, wood, 20);
-            Give(w.Player.m_inventory, stone, 10);
-            Give(w.Player.m_inventory, coal, 5);
+            w.Player.m_currentStation = w.Workbench;
+            // Three clubs of different strength: the first can be made from the bag, the second
+            // only with stone from the chest, the third not at all (its ore lies beyond range).
+            var club = Weapon(w, "Club", 12f, wood, 6);
+            Weapon(w, "Sledge", 25f, stone, 12);
+            Weapon(w, "Mace", 40f, copper, 10);
+            var worn = club.m_itemData.Clone();
+            worn.m_durability = 40f;
+            w.Player.m_inventory.AddItem(worn, 1, 0, 0);
+            w.Player.m_inventory.AddItem(Stack(wood, 20), 20, 0, 1);
+            w.Player.m_inventory.AddItem(Stack(stone, 10), 10, 1, 1);
+            w.Player.m_inventory.AddItem(Stack(coal, 5), 5, 2, 1);
 
-            var chest = new GameObject("piece_chest_wood");
-            chest.transform.position = new Vector3(2f, 0f, 0f);
-            chest.AddComponent<ZNetView>();
-            w.Chest = chest.AddComponent<Container>();
+            w.Chest = MakeChest("piece_chest_wood", new Vector3(2f, 0f, 0f));
             Give(w.Chest.m_inventory, stone, 15);
             Give(w.Chest.m_inventory, copper, 8);
+            w.FarChest = MakeChest("piece_chest_far", new Vector3(30f, 0f, 0f));
+            Give(w.FarChest.m_inventory, copper, 40);
+            Give(w.FarChest.m_inventory, coal, 40);
+            w.Player.m_hovering = w.Chest.gameObject;
 
             var smelter = new GameObject("smelter");
             smelter.transform.position = new Vector3(4f, 0f, 0f);
@@ -91,6 +124,7 @@ namespace Host
 
             var gui = new GameObject("InventoryGui");
             w.Gui = gui.AddComponent<InventoryGui>();
+            w.Gui.m_animator = gui.AddComponent<Animator>();
             w.Gui.m_crafting = Rect("Crafting", gui.transform);
             w.Gui.m_container = Rect("Container", gui.transform);
             w.Gui.m_player = Rect("Player", gui.transform);
@@ -106,7 +140,6 @@ namespace Host
             w.Gui.m_splitDialog = Rect("Split", gui.transform).gameObject.AddComponent<SplitDialog>();
             new GameObject("Hud").AddComponent<Hud>().m_rootObject = new GameObject("HudRoot", typeof(RectTransform));
 
-            w.Plugin = Chainloader.Load<SortByQoLPlugin>();
             return w;
         }
 
@@ -136,9 +169,11 @@ namespace Host
         /// frame, any other line runs in the game's console.</summary>
         public void Run(string line)
         {
-            if (line.StartsWith("key ") && System.Enum.TryParse(line.Substring(4).Trim(), out KeyCode key))
+            if (line.StartsWith("key "))
             {
-                Input.Press(key);
+                // `key LeftShift E` holds the first keys while the last one is pressed.
+                KeyCode[] keys = line.Substring(4).Split(' ', System.StringSplitOptions.RemoveEmptyEntries).Select(k => System.Enum.Parse<KeyCode>(k)).ToArray();
+                foreach (KeyCode key in keys) Input.Press(key);
                 Engine.Tick();
             }
             else Console.TryRunCommand(line);
@@ -149,7 +184,15 @@ namespace Host
             for (int i = 0; i < frames; i++) Engine.Tick();
         }
 
-        public static void Stop() { Chainloader.Unload(); }
+        private static System.Collections.Generic.HashSet<GameObject> before;
+
+        /// <summary>Unloads the plug-in and takes the world down again.</summary>
+        public static void Stop()
+        {
+            Chainloader.Unload();
+            foreach (GameObject go in Object.FindObjectsOfType<GameObject>())
+                if (!before.Contains(go) && go.transform.parent == null) Object.DestroyImmediate(go);
+        }
     }
 
     public static class Program

@@ -158,6 +158,9 @@ public class InventoryGui : MonoBehaviour
     public void Update()
     {
         Player player = Player.m_localPlayer;
+        // Tab opens the window at the player's station and closes it again; Escape closes it.
+        if (visible && (ZInput.GetKeyDown(KeyCode.Tab) || ZInput.GetKeyDown(KeyCode.Escape))) Hide();
+        else if (!visible && player != null && ZInput.GetKeyDown(KeyCode.Tab)) Show(null);
         if (!visible || player == null) return;
         UpdateContainer(player);
         UpdateRecipe(player, Time.deltaTime);
@@ -173,6 +176,7 @@ public class InventoryGui : MonoBehaviour
         m_currentContainer = container;
         container?.SetInUse(true);
         visible = true;
+        m_animator?.SetBool("visible", true);
         m_container.gameObject.SetActive(container != null);
         UpdateCraftingPanel();
     }
@@ -183,6 +187,7 @@ public class InventoryGui : MonoBehaviour
         m_currentContainer?.SetInUse(false);
         m_currentContainer = null;
         visible = false;
+        m_animator?.SetBool("visible", false);
         m_craftTimer = -1f;
     }
 

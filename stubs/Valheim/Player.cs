@@ -148,6 +148,8 @@ public class Player : Humanoid
     public void Update()
     {
         if (m_localPlayer != this) return;
+        // E uses what the player looks at; with Shift held it is the alternate use.
+        if (ZInput.GetKeyDown(KeyCode.E)) Interact(GetHoverObject(), false, ZInput.GetKey(KeyCode.LeftShift));
         AutoPickup(Time.deltaTime);
     }
 

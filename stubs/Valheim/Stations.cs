@@ -6,7 +6,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Container : MonoBehaviour
+public class Container : MonoBehaviour, Interactable
 {
     public ZNetView m_nview;
     public Inventory m_inventory = new Inventory("Chest", null, 5, 2);
@@ -48,6 +48,14 @@ public class Container : MonoBehaviour
     }
 
     private void Update() { Load(); }
+
+    /// <summary>Opening the chest shows it in the inventory window.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || InventoryGui.instance == null) return false;
+        InventoryGui.instance.Show(this);
+        return true;
+    }
     public bool IsInUse() => inUse;
     public void SetInUse(bool inUse) { this.inUse = inUse; }
 
