@@ -16,6 +16,7 @@ namespace Host
         public Player Player;
         public Container Chest;
         public Container FarChest;
+        public Piece Wall;
         public CraftingStation Workbench;
         public Smelter Smelter;
         public InventoryGui Gui;
@@ -83,6 +84,7 @@ namespace Host
             new GameObject("ZNet").AddComponent<ZNet>();
             new GameObject("ZNetScene").AddComponent<ZNetScene>();
             new GameObject("ObjectDB").AddComponent<ObjectDB>();
+            new GameObject("ZoneSystem").AddComponent<ZoneSystem>();
             w.Console = new GameObject("Console").AddComponent<Console>();
             var wood = Item("Wood", ItemDrop.ItemData.ItemType.Material, 50);
             var stone = Item("Stone", ItemDrop.ItemData.ItemType.Material, 50);
@@ -100,6 +102,17 @@ namespace Host
             var club = Weapon(w, "Club", 12f, wood, 6);
             Weapon(w, "Sledge", 25f, stone, 12);
             Weapon(w, "Mace", 40f, copper, 10);
+            var helmet = Item("HelmetLeather", ItemDrop.ItemData.ItemType.Helmet, 1);
+            helmet.m_itemData.m_shared.m_armor = 2f;
+            ObjectDB.instance.m_recipes.Add(new Recipe { name = "Recipe_HelmetLeather", m_item = helmet, m_craftingStation = w.Workbench,
+                m_resources = new[] { new Piece.Requirement { m_resItem = coal, m_amount = 2 } } });
+            w.Player.m_knownRecipes.Add(helmet.m_itemData.m_shared.m_name);
+            // A wall that takes more stone than the bag holds, so building it needs the chest.
+            w.Wall = new GameObject("stone_wall").AddComponent<Piece>();
+            w.Wall.m_name = "$piece_stonewall";
+            w.Wall.m_resources = new[] { new Piece.Requirement { m_resItem = stone, m_amount = 20 } };
+            w.Wall.gameObject.SetActive(false);
+            w.Player.m_buildPieces.Add(w.Wall);
             var worn = club.m_itemData.Clone();
             worn.m_durability = 40f;
             w.Player.m_inventory.AddItem(worn, 1, 0, 0);
@@ -132,7 +145,8 @@ namespace Host
             w.Gui.m_inventoryRoot = Rect("Root", gui.transform);
             w.Gui.m_craftProgressPanel = Rect("Progress", w.Gui.m_crafting);
             w.Gui.m_recipeDecription = Rect("Description", w.Gui.m_crafting).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
-            w.Gui.m_craftButton = Button("Craft", w.Gui.m_crafting);
+            w.Gui.m_craftButton = Button("Craft", Rect("CraftBar", w.Gui.m_crafting));
+            w.Gui.m_craftButton.onClick.AddListener(w.Gui.OnCraftPressed);
             w.Gui.m_takeAllButton = Button("TakeAll", w.Gui.m_container);
             w.Gui.m_stackAllButton = Button("StackAll", w.Gui.m_container);
             w.Gui.m_playerGrid = Grid("PlayerGrid", w.Gui.m_player, w.Player.m_inventory);

@@ -150,6 +150,8 @@ public class Player : Humanoid
         if (m_localPlayer != this) return;
         // E uses what the player looks at; with Shift held it is the alternate use.
         if (ZInput.GetKeyDown(KeyCode.E)) Interact(GetHoverObject(), false, ZInput.GetKey(KeyCode.LeftShift));
+        // A click in build mode places the selected piece.
+        if (m_placeMode && Input.GetMouseButtonDown(0)) TryPlacePiece(m_placementPiece);
         AutoPickup(Time.deltaTime);
     }
 
@@ -190,7 +192,7 @@ public class Player : Humanoid
     {
         if (piece == null || !HaveRequirements(piece, RequirementMode.CanBuild)) return false;
         if (!NoCostCheat()) ConsumeResources(piece.m_resources, 0, -1, 1);
-        Instantiate(piece.gameObject, transform.position + transform.forward, Quaternion.identity);
+        Instantiate(piece.gameObject, transform.position + transform.forward, Quaternion.identity).SetActive(true);
         return true;
     }
 
