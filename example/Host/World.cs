@@ -90,6 +90,7 @@ namespace Host
             var stone = Item("Stone", ItemDrop.ItemData.ItemType.Material, 50);
             var copper = Item("CopperOre", ItemDrop.ItemData.ItemType.Material, 50);
             var coal = Item("Coal", ItemDrop.ItemData.ItemType.Material, 50);
+            var arrow = Item("ArrowWood", ItemDrop.ItemData.ItemType.Ammo, 100);
 
             w.Workbench = new GameObject("piece_workbench").AddComponent<CraftingStation>();
             w.Workbench.m_name = "$piece_workbench";
@@ -119,10 +120,12 @@ namespace Host
             w.Player.m_inventory.AddItem(Stack(wood, 20), 20, 0, 1);
             w.Player.m_inventory.AddItem(Stack(stone, 10), 10, 1, 1);
             w.Player.m_inventory.AddItem(Stack(coal, 5), 5, 2, 1);
+            w.Player.m_inventory.AddItem(Stack(arrow, 20), 20, 3, 1);
 
             w.Chest = MakeChest("piece_chest_wood", new Vector3(2f, 0f, 0f));
             Give(w.Chest.m_inventory, stone, 15);
             Give(w.Chest.m_inventory, copper, 8);
+            Give(w.Chest.m_inventory, arrow, 30);
             w.FarChest = MakeChest("piece_chest_far", new Vector3(30f, 0f, 0f));
             Give(w.FarChest.m_inventory, copper, 40);
             Give(w.FarChest.m_inventory, coal, 40);
@@ -151,7 +154,18 @@ namespace Host
             w.Gui.m_stackAllButton = Button("StackAll", w.Gui.m_container);
             w.Gui.m_playerGrid = Grid("PlayerGrid", w.Gui.m_player, w.Player.m_inventory);
             w.Gui.m_containerGrid = Grid("ContainerGrid", w.Gui.m_container, w.Chest.m_inventory);
-            w.Gui.m_splitDialog = Rect("Split", gui.transform).gameObject.AddComponent<SplitDialog>();
+            w.Gui.m_takeAllButton.onClick.AddListener(w.Gui.OnTakeAll);
+            var armor = Rect("Armor", w.Gui.m_player);
+            Text("ac_text", armor, "Armor");
+            Rect("armor_icon", armor).gameObject.AddComponent<UnityEngine.UI.Image>();
+            var split = w.Gui.m_splitDialog = Rect("Split", gui.transform).gameObject.AddComponent<SplitDialog>();
+            Text("heading", split.transform, "Split stack");
+            split.m_splitSlider = Rect("slider", split.transform).gameObject.AddComponent<UnityEngine.UI.Slider>();
+            split.m_splitAmount = Text("amount", split.transform, "");
+            split.m_splitIconName = Text("name", split.transform, "");
+            split.m_splitIcon = Rect("icon", split.transform).gameObject.AddComponent<UnityEngine.UI.Image>();
+            split.m_splitOkButton = Button("OK", split.transform);
+            split.gameObject.SetActive(false);
             new GameObject("Hud").AddComponent<Hud>().m_rootObject = new GameObject("HudRoot", typeof(RectTransform));
 
             return w;
@@ -160,8 +174,15 @@ namespace Host
         private static UnityEngine.UI.Button Button(string name, Transform parent)
         {
             var button = Rect(name, parent).gameObject.AddComponent<UnityEngine.UI.Button>();
-            Rect("Text", button.transform).gameObject.AddComponent<TMPro.TextMeshProUGUI>().text = name;
+            Text("Text", button.transform, name);
             return button;
+        }
+
+        private static TMPro.TMP_Text Text(string name, Transform parent, string text)
+        {
+            var label = Rect(name, parent).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+            label.text = text;
+            return label;
         }
 
         private static InventoryGrid Grid(string name, Transform parent, Inventory inventory)

@@ -83,11 +83,36 @@ public class InventoryGrid : MonoBehaviour
         UpdateGui(player, dragItem);
     }
 
+    /// <summary>Makes one element per slot the first time, each answering clicks.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void UpdateGui(Player player, ItemDrop.ItemData dragItem) { }
+    private void UpdateGui(Player player, ItemDrop.ItemData dragItem)
+    {
+        for (int y = 0; y < m_inventory.GetHeight(); y++)
+            for (int x = m_elements.Count(e => e.m_pos.y == y); x < m_inventory.GetWidth(); x++)
+            {
+                GameObject go = new GameObject("Element", typeof(RectTransform));
+                go.transform.SetParent(transform, false);
+                go.AddComponent<UIInputHandler>();
+                InventoryElement element = go.AddComponent<InventoryElement>();
+                element.m_pos = new Vector2i(x, y);
+                element.m_icon = new GameObject("icon", typeof(RectTransform)).AddComponent<Image>();
+                element.m_icon.transform.SetParent(go.transform, false);
+                element.m_queued = new GameObject("queued", typeof(RectTransform)).AddComponent<Image>();
+                element.m_queued.transform.SetParent(go.transform, false);
+                m_elements.Add(element);
+            }
+    }
 
+    /// <summary>The element of a slot, for the host's clicks.</summary>
+    public InventoryElement GetElement(int x, int y) => m_elements.FirstOrDefault(e => e.m_pos.x == x && e.m_pos.y == y);
+
+    /// <summary>A click on a slot picks its item up or puts the held one down there.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnLeftDown(UIInputHandler clickHandler) { }
+    public void OnLeftDown(UIInputHandler clickHandler)
+    {
+        Vector2i pos = GetButtonPos(clickHandler.gameObject);
+        InventoryGui.instance.OnSelectedItem(this, m_inventory.GetItemAt(pos.x, pos.y), pos, Modifier.Select);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnRightDown(UIInputHandler element) { }
@@ -289,7 +314,11 @@ public class InventoryGui : MonoBehaviour
     public void OnTakeAll() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos, InventoryGrid.Modifier mod) { }
+    public void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos, InventoryGrid.Modifier mod)
+    {
+        if (m_dragItem == null) { if (item != null) SetupDragItem(item, grid.GetInventory(), item.m_stack); return; }
+        if (grid.DropItem(m_dragInventory, m_dragItem, m_dragAmount, pos)) SetupDragItem(null, null, 1);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDropOutside() { }
@@ -300,6 +329,8 @@ public class InventoryGui : MonoBehaviour
     public void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)
     {
         m_dragItem = item; m_dragInventory = inventory; m_dragAmount = amount;
+        if (m_dragGo != null) Destroy(m_dragGo);
+        m_dragGo = item != null ? new GameObject("drag_item") : null;
     }
 }
 

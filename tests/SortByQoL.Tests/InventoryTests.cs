@@ -1,0 +1,99 @@
+using System;
+using System.IO;
+using System.Linq;
+using Host;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace SortByQoL.Tests
+{
+    /// <summary>The inventory's jobs, with the chest beside the player open.</summary>
+    public class InventoryTests : IDisposable
+    {
+        private readonly World world = World.Start(Path.Combine(Path.GetTempPath(), "sbq-bag-" + Guid.NewGuid().ToString("N")));
+
+        public InventoryTests()
+        {
+            World.Tick(1);
+            world.Run("key E");
+            World.Tick(1);
+        }
+
+        public void Dispose() { World.Stop(); }
+
+        private Inventory Bag => world.Player.m_inventory;
+        private Inventory Box => world.Chest.m_inventory;
+
+        private static int Count(Inventory inventory, string name) => inventory.CountItems("$item_" + name.ToLowerInvariant());
+
+        private void Press(string button) => world.Gui.m_container.Find(button).GetComponent<Button>().onClick.Invoke();
+
+        private void ClickSlot(InventoryGrid grid, int x, int y) => grid.OnLeftDown(grid.GetElement(x, y).GetComponent<UIInputHandler>());
+
+        [Fact]
+        public void TheButtonsAndKeysMoveWhatEachPromises()
+        {
+            world.Run("key L");
+            Assert.Equal(50, Count(Bag, "ArrowWood"));
+            world.Run("key P");
+            Assert.Equal(0, Count(Bag, "Stone"));
+            Assert.Equal(25, Count(Box, "Stone"));
+            Assert.Equal(5, Count(Bag, "Coal"));
+            Press("SBQ_StoreAll");
+            // Row 0, the hotbar, keeps the club.
+            Assert.Equal(new[] { "$item_club" }, Bag.GetAllItems().Select(i => i.m_shared.m_name));
+            // Sorting fills the chest from its bottom row.
+            world.Run("key O");
+            Assert.Equal(new[] { 0, 1, 2, 3, 4 }, Box.GetAllItems().Where(i => i.m_gridPos.y == 1).Select(i => i.m_gridPos.x).OrderBy(x => x));
+            world.Gui.m_takeAllButton.onClick.Invoke();
+            Assert.Empty(Box.GetAllItems());
+        }
+
+        [Fact]
+        public void QuickStackIntoAFullChestLosesNothing()
+        {
+            for (int x = 0; x < 5; x++)
+                for (int y = 0; y < 2; y++)
+                    if (Box.GetItemAt(x, y) == null) Box.AddItem(World.Stack(ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), 50), 50, x, y);
+            Bag.AddItem(World.Stack(ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>(), 40), 40, 4, 1);
+            world.Run("key P");
+            Assert.Equal(65, Count(Bag, "Stone") + Count(Box, "Stone"));
+        }
+
+        [Fact]
+        public void AMarkedItemStaysThroughQuickStackUntilUnmarked()
+        {
+            world.Gui.m_player.Find("SBQ_Star").GetComponent<Button>().onClick.Invoke();
+            ClickSlot(world.Gui.m_playerGrid, 1, 1);
+            world.Gui.m_inventoryRoot.Find("SBQ_MarkMenu").Find("panel").Find("row0").GetComponent<Button>().onClick.Invoke();
+            world.Run("key P");
+            Assert.Equal(10, Count(Bag, "Stone"));
+            ClickSlot(world.Gui.m_playerGrid, 1, 1);
+            world.Gui.m_inventoryRoot.Find("SBQ_MarkMenu").Find("panel").Find("row0").GetComponent<Button>().onClick.Invoke();
+            world.Gui.m_player.Find("SBQ_Star").GetComponent<Button>().onClick.Invoke();
+            world.Run("key P");
+            Assert.Equal(0, Count(Bag, "Stone"));
+        }
+
+        [Fact]
+        public void TheTrashCanAndTheDeleteKeyDestroyTheHeldItem()
+        {
+            ClickSlot(world.Gui.m_playerGrid, 1, 1);
+            world.Gui.m_player.Find("SBQ_Trash").Find("SBQ_TrashButton").GetComponent<Button>().onClick.Invoke();
+            World.Tick(1);
+            Confirm();
+            Assert.Equal(0, Count(Bag, "Stone"));
+            ClickSlot(world.Gui.m_playerGrid, 2, 1);
+            world.Run("key Delete");
+            Confirm();
+            Assert.Equal(0, Count(Bag, "Coal"));
+        }
+
+        private void Confirm()
+        {
+            SplitDialog asked = UnityEngine.Object.FindObjectsOfType<SplitDialog>().Single(d => d != world.Gui.m_splitDialog);
+            asked.OnOk();
+        }
+    }
+}
