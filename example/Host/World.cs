@@ -85,6 +85,7 @@ namespace Host
             new GameObject("ZNetScene").AddComponent<ZNetScene>();
             new GameObject("ObjectDB").AddComponent<ObjectDB>();
             new GameObject("ZoneSystem").AddComponent<ZoneSystem>();
+            new GameObject("Game").AddComponent<Game>();
             w.Console = new GameObject("Console").AddComponent<Console>();
             var wood = Item("Wood", ItemDrop.ItemData.ItemType.Material, 50);
             var stone = Item("Stone", ItemDrop.ItemData.ItemType.Material, 50);

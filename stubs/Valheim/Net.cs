@@ -133,7 +133,16 @@ public class ZRoutedRpc
     public void InvokeRoutedRPC(long targetPeerID, string name, params object[] parameters)
     {
         if (parameters.Length > 0 && parameters[0] is ZPackage p) p.SetPos(0);
-        if (handlers.TryGetValue(name, out Delegate f)) f.DynamicInvoke(new object[] { ZDOMan.GetSessionID() }.Concat(parameters).ToArray());
+        if (handlers.TryGetValue(name, out Delegate f)) RunAs(targetPeerID, f, parameters);
+    }
+
+    /// <summary>Every peer runs in this process: the call runs as the target peer, told who sent it.</summary>
+    public static void RunAs(long target, Delegate f, object[] parameters)
+    {
+        long sender = ZDOMan.GetSessionID();
+        if (ZNet.instance != null && target != 0) ZNet.instance.m_sessionID = target;
+        try { f.DynamicInvoke(new object[] { sender }.Concat(parameters).ToArray()); }
+        finally { if (ZNet.instance != null) ZNet.instance.m_sessionID = sender; }
     }
 }
 
@@ -189,9 +198,10 @@ public class ZNetView : MonoBehaviour
     public void Register<T>(string name, Action<long, T> f) { handlers[name] = f; }
     public void Register<T, U>(string name, Action<long, T, U> f) { handlers[name] = f; }
     public void Unregister(string name) { handlers.Remove(name); }
+    /// <summary>Runs the call on the peer that owns the object, as the game sends it there.</summary>
     public void InvokeRPC(string name, params object[] parameters)
     {
-        if (handlers.TryGetValue(name, out Delegate f)) f.DynamicInvoke(new object[] { ZDOMan.GetSessionID() }.Concat(parameters).ToArray());
+        if (handlers.TryGetValue(name, out Delegate f)) ZRoutedRpc.RunAs(zdo.GetOwner(), f, parameters);
     }
 }
 
