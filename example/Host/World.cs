@@ -138,6 +138,8 @@ namespace Host
             w.Smelter = smelter.AddComponent<Smelter>();
             w.Smelter.m_fuelItem = coal;
             w.Smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = copper, m_to = copper });
+            w.Smelter.m_addWoodSwitch = Rect("add_wood", smelter.transform).gameObject.AddComponent<Switch>();
+            w.Smelter.m_addOreSwitch = Rect("add_ore", smelter.transform).gameObject.AddComponent<Switch>();
 
             var gui = new GameObject("InventoryGui");
             w.Gui = gui.AddComponent<InventoryGui>();
@@ -167,7 +169,9 @@ namespace Host
             split.m_splitIcon = Rect("icon", split.transform).gameObject.AddComponent<UnityEngine.UI.Image>();
             split.m_splitOkButton = Button("OK", split.transform);
             split.gameObject.SetActive(false);
-            new GameObject("Hud").AddComponent<Hud>().m_rootObject = new GameObject("HudRoot", typeof(RectTransform));
+            var hud = new GameObject("Hud").AddComponent<Hud>();
+            hud.m_rootObject = new GameObject("HudRoot", typeof(RectTransform));
+            hud.m_hoverName = Text("HoverName", hud.m_rootObject.transform, "") as TMPro.TextMeshProUGUI;
 
             return w;
         }

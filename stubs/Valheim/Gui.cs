@@ -342,6 +342,13 @@ public class Hud : MonoBehaviour
 
     private void Awake() { instance = this; }
 
+    private void Update() { if (Player.m_localPlayer != null) UpdateCrosshair(Player.m_localPlayer, 0f); }
+
+    /// <summary>Names what the player looks at.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateCrosshair(Player player, float bowDrawPercentage) { }
+    public void UpdateCrosshair(Player player, float bowDrawPercentage)
+    {
+        GameObject hover = player.GetHoverObject();
+        if (m_hoverName != null) m_hoverName.text = hover != null ? Utils.GetPrefabName(hover) : "";
+    }
 }

@@ -162,7 +162,8 @@ public class ZNet : MonoBehaviour
         ZRoutedRpc.instance = new ZRoutedRpc();
     }
 
-    public bool IsServer() => true;
+    public bool m_isServer = true;
+    public bool IsServer() => m_isServer;
     public bool IsDedicated() => false;
     public bool InPasswordDialog() => false;
     public List<ZNetPeer> GetConnectedPeers() => m_peers.ToList();

@@ -79,8 +79,11 @@ public class TombStone : MonoBehaviour
 }
 
 /// <summary>A lever or slot on a station that the player uses to add things.</summary>
-public class Switch : MonoBehaviour
+/// <summary>A station's lever: using it runs what the station hands it.</summary>
+public class Switch : MonoBehaviour, Interactable
 {
+    public Func<Humanoid, bool> m_onUse;
+    public bool Interact(Humanoid user, bool hold, bool alt) => !hold && m_onUse != null && m_onUse(user);
 }
 
 public class Windmill : MonoBehaviour
