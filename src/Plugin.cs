@@ -168,7 +168,13 @@ namespace SortByQoL
                 typeof(Autofill.SmelterPatch),
                 typeof(Autofill.FirePatch), typeof(Autofill.CookPatch),
                 typeof(Autofill.ShieldPatch), typeof(Autofill.TickPatch),
-                typeof(Autofill.HidePatch)
+                typeof(Autofill.HidePatch), typeof(Marks.HandClickPatch),
+                typeof(Marks.HandDragPatch), typeof(Marks.ScopeRecipe),
+                typeof(Marks.ScopeFirst), typeof(Marks.ScopePiece),
+                typeof(Marks.ScopeConsume), typeof(Marks.ScopeShown),
+                typeof(Marks.ScopeCraft), typeof(Marks.CountPatch),
+                typeof(Marks.RemovePatch), typeof(PickupList.MessagePatch),
+                typeof(Stacks.OpenPatch)
             };
             // These seven classes switch the larger stacks on or off together.
             Type[] stackPatches = new Type[]
@@ -185,8 +191,8 @@ namespace SortByQoL
                 typeof(ChestFilter.AddPosPatch), typeof(ChestFilter.LoadPatch),
                 typeof(ChestFilter.DropPatch)
             };
-            // Counted before patching: 44 + 7 + 5 = 56, so a session where one class fails shows
-            // 55 of 56 on the settings page.
+            // Counted before patching: 56 + 7 + 5 = 68, so a session where one class fails shows
+            // 67 of 68 on the settings page.
             hooks = patches.Length + placePatches.Length + stackPatches.Length;
             foreach (Type p in patches)
             {

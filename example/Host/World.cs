@@ -31,7 +31,9 @@ namespace Host
             drop.m_itemData.m_shared.m_itemType = type;
             drop.m_itemData.m_shared.m_maxStackSize = maxStack;
             drop.m_itemData.m_dropPrefab = go;
-            drop.m_autoPickup = false;
+            // Missing art: a blank picture.
+            drop.m_itemData.m_shared.m_icons = new[] { Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero) };
+            ZNetScene.instance.m_prefabs.Add(go);
             go.SetActive(false);
             ObjectDB.instance.m_items.Add(go);
             return drop;
@@ -115,6 +117,8 @@ namespace Host
             w.Wall.m_resources = new[] { new Piece.Requirement { m_resItem = stone, m_amount = 20 } };
             w.Wall.gameObject.SetActive(false);
             w.Player.m_buildPieces.Add(w.Wall);
+            foreach (GameObject known in ObjectDB.instance.m_items)
+                w.Player.m_knownMaterial.Add(known.GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
             var worn = club.m_itemData.Clone();
             worn.m_durability = 40f;
             w.Player.m_inventory.AddItem(worn, 1, 0, 0);

@@ -34,6 +34,7 @@ public class ItemDrop : MonoBehaviour
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
         GameObject go = item.m_dropPrefab != null ? UnityEngine.Object.Instantiate(item.m_dropPrefab, position, rotation) : new GameObject(item.m_shared.m_name, typeof(ItemDrop));
+        go.SetActive(true);
         ItemDrop drop = go.GetComponent<ItemDrop>();
         drop.m_itemData = item.Clone();
         if (amount > 0) drop.m_itemData.m_stack = amount;

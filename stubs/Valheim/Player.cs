@@ -161,7 +161,7 @@ public class Player : Humanoid
     {
         foreach (ItemDrop drop in ItemDrop.s_instances.ToList())
         {
-            if (!drop.m_autoPickup) continue;
+            if (!drop.m_autoPickup || !drop.gameObject.activeInHierarchy) continue;
             if (Vector3.Distance(drop.transform.position, transform.position) > m_autoPickupRange) continue;
             int amount = drop.m_itemData.m_stack;
             if (!m_inventory.AddItem(drop.m_itemData)) continue;
