@@ -169,7 +169,7 @@ namespace SortByQoL
                 typeof(Autofill.FirePatch), typeof(Autofill.CookPatch),
                 typeof(Autofill.ShieldPatch), typeof(Autofill.TickPatch),
                 typeof(Autofill.HidePatch), typeof(Marks.HandClickPatch),
-                typeof(Marks.HandDragPatch), typeof(Marks.ScopeRecipe),
+                typeof(Marks.ScopeRecipe),
                 typeof(Marks.ScopeFirst), typeof(Marks.ScopePiece),
                 typeof(Marks.ScopeConsume), typeof(Marks.ScopeShown),
                 typeof(Marks.ScopeCraft), typeof(Marks.CountPatch),
@@ -191,8 +191,8 @@ namespace SortByQoL
                 typeof(ChestFilter.AddPosPatch), typeof(ChestFilter.LoadPatch),
                 typeof(ChestFilter.DropPatch)
             };
-            // Counted before patching: 56 + 7 + 5 = 68, so a session where one class fails shows
-            // 67 of 68 on the settings page.
+            // Counted before patching: 55 + 7 + 5 = 67, so a session where one class fails shows
+            // 66 of 67 on the settings page.
             hooks = patches.Length + placePatches.Length + stackPatches.Length;
             foreach (Type p in patches)
             {
