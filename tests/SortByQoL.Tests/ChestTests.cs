@@ -8,18 +8,10 @@ using Xunit;
 namespace SortByQoL.Tests
 {
     /// <summary>The chest's accept filter and chests that another peer owns.</summary>
-    public class ChestTests : IDisposable
+    public class ChestTests : WorldTest
     {
-        private readonly World world = World.Start(Path.Combine(Path.GetTempPath(), "sbq-chest-" + Guid.NewGuid().ToString("N")));
-
-        public ChestTests() { World.Tick(1); }
-
-        public void Dispose() { World.Stop(); }
-
         private Inventory Bag => world.Player.m_inventory;
         private Inventory Box => world.Chest.m_inventory;
-
-        private static int Count(Inventory inventory, string name) => inventory.CountItems("$item_" + name.ToLowerInvariant());
 
         private void Row(int row)
         {

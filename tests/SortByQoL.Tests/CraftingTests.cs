@@ -9,14 +9,8 @@ using Xunit;
 namespace SortByQoL.Tests
 {
     /// <summary>The crafting panel's jobs, at the workbench of the host's world.</summary>
-    public class CraftingTests : IDisposable
+    public class CraftingTests : WorldTest
     {
-        private readonly World world = World.Start(Path.Combine(Path.GetTempPath(), "sbq-craft-" + Guid.NewGuid().ToString("N")));
-
-        public CraftingTests() { World.Tick(1); }
-
-        public void Dispose() { World.Stop(); }
-
         private List<string> Listed() => world.Gui.m_availableRecipes.Select(r => r.Recipe.name.Substring(7)).ToList();
 
         private void Click(string chip)
@@ -40,8 +34,6 @@ namespace SortByQoL.Tests
             world.Gui.UpdateCraftingPanel();
             Assert.Equal(new[] { "Sledge", "Club", "Mace" }, Listed());
         }
-
-        private int Count(Inventory inventory, string name) => inventory.CountItems("$item_" + name.ToLowerInvariant());
 
         private int Stone() => Count(world.Player.m_inventory, "Stone") + Count(world.Chest.m_inventory, "Stone");
 

@@ -9,23 +9,16 @@ using Xunit;
 namespace SortByQoL.Tests
 {
     /// <summary>The inventory's jobs, with the chest beside the player open.</summary>
-    public class InventoryTests : IDisposable
+    public class InventoryTests : WorldTest
     {
-        private readonly World world = World.Start(Path.Combine(Path.GetTempPath(), "sbq-bag-" + Guid.NewGuid().ToString("N")));
-
         public InventoryTests()
         {
-            World.Tick(1);
             world.Run("key E");
             World.Tick(1);
         }
 
-        public void Dispose() { World.Stop(); }
-
         private Inventory Bag => world.Player.m_inventory;
         private Inventory Box => world.Chest.m_inventory;
-
-        private static int Count(Inventory inventory, string name) => inventory.CountItems("$item_" + name.ToLowerInvariant());
 
         private void Press(string button) => world.Gui.m_container.Find(button).GetComponent<Button>().onClick.Invoke();
 

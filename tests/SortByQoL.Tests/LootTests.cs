@@ -9,14 +9,8 @@ using Xunit;
 namespace SortByQoL.Tests
 {
     /// <summary>The loot filter window with its keys, and the pickup list.</summary>
-    public class LootTests : IDisposable
+    public class LootTests : WorldTest
     {
-        private readonly World world = World.Start(Path.Combine(Path.GetTempPath(), "sbq-loot-" + Guid.NewGuid().ToString("N")));
-
-        public LootTests() { World.Tick(1); }
-
-        public void Dispose() { World.Stop(); }
-
         private ItemDrop Drop(string prefab)
             => ItemDrop.DropItem(ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData, 3, new Vector3(1f, 0f, 0f), Quaternion.identity);
 

@@ -8,16 +8,8 @@ using Xunit;
 namespace SortByQoL.Tests
 {
     /// <summary>The smelter beside the chest, and stack sizes.</summary>
-    public class StationTests : IDisposable
+    public class StationTests : WorldTest
     {
-        private readonly World world = World.Start(Path.Combine(Path.GetTempPath(), "sbq-station-" + Guid.NewGuid().ToString("N")));
-
-        public StationTests() { World.Tick(1); }
-
-        public void Dispose() { World.Stop(); }
-
-        private static int Count(Inventory inventory, string name) => inventory.CountItems("$item_" + name.ToLowerInvariant());
-
         [Fact]
         public void AChestSwitchedOnFeedsTheSmelterInRangeEveryFewSeconds()
         {
