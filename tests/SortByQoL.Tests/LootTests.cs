@@ -25,6 +25,8 @@ namespace SortByQoL.Tests
             Pointer first = window.Find("body").Find("grid").GetComponentsInChildren<Pointer>().First();
             first.Left();
             string chosen = LootData.Current.Single();
+            // The choice is kept with the character.
+            Assert.Contains(chosen, world.Player.m_customData["SortByQoL.loot"]);
             ItemDrop lying = Drop(chosen);
             World.Tick(2);
             Assert.True(lying != null);
