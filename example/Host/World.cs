@@ -45,11 +45,16 @@ namespace Host
             item.m_itemData.m_shared.m_damages.m_blunt = blunt;
             item.m_itemData.m_shared.m_useDurability = true;
             item.m_itemData.m_shared.m_skillType = Skills.SkillType.Clubs;
-            var recipe = new Recipe { name = "Recipe_" + name, m_item = item, m_craftingStation = w.Workbench };
-            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = material, m_amount = amount } };
-            ObjectDB.instance.m_recipes.Add(recipe);
-            w.Player.m_knownRecipes.Add(item.m_itemData.m_shared.m_name);
+            Known(w, item, material, amount);
             return item;
+        }
+
+        /// <summary>A recipe at the workbench that the player knows.</summary>
+        private static void Known(World w, ItemDrop item, ItemDrop material, int amount)
+        {
+            ObjectDB.instance.m_recipes.Add(new Recipe { name = "Recipe_" + item.name, m_item = item, m_craftingStation = w.Workbench,
+                m_resources = new[] { new Piece.Requirement { m_resItem = material, m_amount = amount } } });
+            w.Player.m_knownRecipes.Add(item.m_itemData.m_shared.m_name);
         }
 
         private static Container MakeChest(string name, Vector3 position)
@@ -67,12 +72,7 @@ namespace Host
             return item;
         }
 
-        public static void Give(Inventory inventory, ItemDrop prefab, int amount)
-        {
-            var item = prefab.m_itemData.Clone();
-            item.m_stack = amount;
-            inventory.AddItem(item);
-        }
+        public static void Give(Inventory inventory, ItemDrop prefab, int amount) { inventory.AddItem(Stack(prefab, amount)); }
 
         /// <summary>Loads the plug-in (create, Awake; Start follows on the first frame) and builds
         /// the world under folder.</summary>
@@ -108,9 +108,7 @@ namespace Host
             Weapon(w, "Mace", 40f, copper, 10);
             var helmet = Item("HelmetLeather", ItemDrop.ItemData.ItemType.Helmet, 1);
             helmet.m_itemData.m_shared.m_armor = 2f;
-            ObjectDB.instance.m_recipes.Add(new Recipe { name = "Recipe_HelmetLeather", m_item = helmet, m_craftingStation = w.Workbench,
-                m_resources = new[] { new Piece.Requirement { m_resItem = coal, m_amount = 2 } } });
-            w.Player.m_knownRecipes.Add(helmet.m_itemData.m_shared.m_name);
+            Known(w, helmet, coal, 2);
             // A wall that takes more stone than the bag holds, so building it needs the chest.
             w.Wall = new GameObject("stone_wall").AddComponent<Piece>();
             w.Wall.m_name = "$piece_stonewall";

@@ -87,8 +87,9 @@ public class InventoryGrid : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateGui(Player player, ItemDrop.ItemData dragItem)
     {
+        if (m_elements.Count > 0) return;
         for (int y = 0; y < m_inventory.GetHeight(); y++)
-            for (int x = m_elements.Count(e => e.m_pos.y == y); x < m_inventory.GetWidth(); x++)
+            for (int x = 0; x < m_inventory.GetWidth(); x++)
             {
                 GameObject go = new GameObject("Element", typeof(RectTransform));
                 go.transform.SetParent(transform, false);
@@ -248,7 +249,6 @@ public class InventoryGui : MonoBehaviour
         SetupRequirementList(m_selectedRecipe.ItemData != null ? m_selectedRecipe.ItemData.m_quality + 1 : 1, player, true, m_multiCraftAmount);
         if (m_craftTimer < 0f) return;
         m_craftTimer += dt;
-        if (m_craftTimer < 0f) return;
         DoCrafting(player);
         m_craftTimer = -1f;
     }

@@ -259,17 +259,11 @@ public class Inventory
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AddItem(int prefabHash, int stack, float durability, Vector2i pos, bool equipped, int quality, int variant, long crafterID, string crafterName, Dictionary<string, string> customData, int worldLevel, bool pickedUp)
     {
-        GameObject prefab = ObjectDB.instance.GetItemPrefab(prefabHash);
-        if (prefab == null) return false;
-        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-        item.m_dropPrefab = prefab;
+        ItemDrop.ItemData item = Made(ObjectDB.instance.GetItemPrefab(prefabHash), stack, quality, variant, crafterID, crafterName);
+        if (item == null) return false;
         item.m_stack = Math.Min(stack, item.m_shared.m_maxStackSize);
         item.m_durability = durability;
         item.m_equipped = equipped;
-        item.m_quality = quality;
-        item.m_variant = variant;
-        item.m_crafterID = crafterID;
-        item.m_crafterName = crafterName;
         item.m_customData = customData;
         item.m_worldLevel = worldLevel;
         return AddItem(item, item.m_stack, pos.x, pos.y, false);
@@ -278,7 +272,12 @@ public class Inventory
     /// <summary>Makes an item from its prefab, as the game does for crafting and spawning.</summary>
     public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp = false)
     {
-        GameObject prefab = ObjectDB.instance.GetItemPrefab(name);
+        ItemDrop.ItemData item = Made(ObjectDB.instance.GetItemPrefab(name), stack, quality, variant, crafterID, crafterName);
+        return item != null && AddItem(item) ? GetItem(item.m_shared.m_name, quality) : null;
+    }
+
+    private static ItemDrop.ItemData Made(GameObject prefab, int stack, int quality, int variant, long crafterID, string crafterName)
+    {
         if (prefab == null) return null;
         ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
         item.m_dropPrefab = prefab;
@@ -287,7 +286,7 @@ public class Inventory
         item.m_variant = variant;
         item.m_crafterID = crafterID;
         item.m_crafterName = crafterName;
-        return AddItem(item) ? GetItem(item.m_shared.m_name, quality) : null;
+        return item;
     }
 
     public bool RemoveItem(ItemDrop.ItemData item)

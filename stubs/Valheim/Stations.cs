@@ -78,8 +78,8 @@ public class TombStone : MonoBehaviour
 {
 }
 
-/// <summary>A lever or slot on a station that the player uses to add things.</summary>
-/// <summary>A station's lever: using it runs what the station hands it.</summary>
+/// <summary>A lever or slot on a station that the player uses to add things: using it runs what
+/// the station hands it.</summary>
 public class Switch : MonoBehaviour, Interactable
 {
     public Func<Humanoid, bool> m_onUse;
