@@ -30,7 +30,7 @@ namespace SortByQoL.Tests
             world.Run("key P");
             Assert.Equal(0, Count(Bag, "Stone"));
             Assert.Equal(20, Count(Bag, "ArrowWood"));
-            Assert.False(Box.AddItem(World.Stack(ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), 1)));
+            Assert.False(Box.AddItem(Stack("Wood", 1)));
             Row(0);
             world.Run("key P");
             Assert.Equal(0, Count(Bag, "ArrowWood"));

@@ -48,8 +48,8 @@ namespace SortByQoL.Tests
         {
             for (int x = 0; x < 5; x++)
                 for (int y = 0; y < 2; y++)
-                    if (Box.GetItemAt(x, y) == null) Box.AddItem(World.Stack(ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), 50), 50, x, y);
-            Bag.AddItem(World.Stack(ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>(), 40), 40, 4, 1);
+                    if (Box.GetItemAt(x, y) == null) Box.AddItem(Stack("Wood", 50), 50, x, y);
+            Bag.AddItem(Stack("Stone", 40), 40, 4, 1);
             world.Run("key P");
             Assert.Equal(65, Count(Bag, "Stone") + Count(Box, "Stone"));
         }

@@ -42,7 +42,7 @@ namespace SortByQoL.Tests
         public void StacksGrowByTheMultiplierUnlessTheServerSetsItsOwn()
         {
             SortByQoLPlugin.StackTimes.Value = 3;
-            Assert.True(world.Player.m_inventory.AddItem(World.Stack(ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), 130), 130, 0, 1));
+            Assert.True(world.Player.m_inventory.AddItem(Stack("Wood", 130), 130, 0, 1));
             Assert.Equal(150, world.Player.m_inventory.GetItemAt(0, 1).m_stack);
             ZNet.instance.m_isServer = false;
             var server = new ZNetPeer();

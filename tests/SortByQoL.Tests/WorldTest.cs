@@ -13,6 +13,10 @@ namespace SortByQoL.Tests
 
         public void Dispose() { World.Stop(); }
 
+        /// <summary>A stack of the named item, not yet in any inventory.</summary>
+        protected static ItemDrop.ItemData Stack(string prefab, int amount)
+            => World.Stack(ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>(), amount);
+
         protected static int Count(Inventory inventory, string name) => inventory.CountItems("$item_" + name.ToLowerInvariant());
     }
 }
