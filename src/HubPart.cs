@@ -66,7 +66,7 @@ namespace SortByQoL
         private static string Note(ConfigEntryBase entry)
         {
             // Null means no note; locked entries get the server text.
-            return Locked(entry) ? "(Set by the server.)" : null;
+            return Locked(entry) ? "Set by the server." : null;
         }
     }
 }

@@ -34,9 +34,9 @@ namespace SortByQoL
 
         private static bool Free(Inventory inventory, ItemDrop.ItemData item)
         {
-            // A player item may be moved only when it is inside the grid, not in row 0 and not
-            // marked as a favourite.
-            return Shown(inventory, item.m_gridPos) && item.m_gridPos.y >= 1 && !Marks.IsFavourite(item);
+            // A player item may be moved only when it is inside the grid, not in row 0, not in an
+            // Equipment and Quick Slots slot and not marked as a favourite.
+            return Shown(inventory, item.m_gridPos) && item.m_gridPos.y >= 1 && !Eqqs.IsSlot(inventory, item.m_gridPos) && !Marks.IsFavourite(item);
         }
 
         private static int SlotOrder(ItemDrop.ItemData a, ItemDrop.ItemData b)
@@ -359,9 +359,9 @@ namespace SortByQoL
             }
             var player = Player.m_localPlayer;
             var mine = player.GetInventory();
-            // Only partial ammo and consumable stacks in rows 1 and up without custom data are
-            // topped up. Unlike QuickStack, favourites are not excluded.
-            var items = InOrder(mine.GetAllItems().Where(i => Shown(mine, i.m_gridPos) && i.m_gridPos.y >= 1 && i.m_stack < i.m_shared.m_maxStackSize && (i.m_customData == null || i.m_customData.Count == 0) && (i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo || i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable))).ToList();
+            // Only partial ammo and consumable stacks in rows 1 and up, outside Equipment and Quick
+            // Slots slots, without custom data are topped up. Unlike QuickStack, favourites are not excluded.
+            var items = InOrder(mine.GetAllItems().Where(i => Shown(mine, i.m_gridPos) && i.m_gridPos.y >= 1 && !Eqqs.IsSlot(mine, i.m_gridPos) && i.m_stack < i.m_shared.m_maxStackSize && (i.m_customData == null || i.m_customData.Count == 0) && (i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo || i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable))).ToList();
             if (items.Count == 0)
             {
                 Texts.Say(Texts.NothingToRestock);

@@ -174,7 +174,8 @@ namespace SortByQoL
                 typeof(Marks.ScopeConsume), typeof(Marks.ScopeShown),
                 typeof(Marks.ScopeCraft), typeof(Marks.CountPatch),
                 typeof(Marks.RemovePatch), typeof(PickupList.MessagePatch),
-                typeof(Stacks.OpenPatch)
+                typeof(Stacks.OpenPatch), typeof(Marks.TickPatch),
+                typeof(Marks.HidePatch), typeof(Marks.DropPatch)
             };
             // These seven classes switch the larger stacks on or off together.
             Type[] stackPatches = new Type[]
@@ -191,8 +192,8 @@ namespace SortByQoL
                 typeof(ChestFilter.AddPosPatch), typeof(ChestFilter.LoadPatch),
                 typeof(ChestFilter.DropPatch)
             };
-            // Counted before patching: 55 + 7 + 5 = 67, so a session where one class fails shows
-            // 66 of 67 on the settings page.
+            // Counted before patching: 58 + 7 + 5 = 70, so a session where one class fails shows
+            // 69 of 70 on the settings page.
             hooks = patches.Length + placePatches.Length + stackPatches.Length;
             foreach (Type p in patches)
             {
@@ -227,6 +228,8 @@ namespace SortByQoL
             // while the game runs, so a new multiplier or craft range takes effect without a
             // restart.
             StackTimes.SettingChanged +=
+                (sender, args) => Stacks.Changed();
+            StacksOn.SettingChanged +=
                 (sender, args) => Stacks.Changed();
             CraftRange.SettingChanged +=
                 (sender, args) => Storage.Forget();

@@ -100,6 +100,7 @@ namespace SortByQoL
             // Items from a lower world level stay in the bag.
             List<ItemDrop.ItemData> stacks = StationShare.Pull(inventory,
                 i => i.m_shared.m_name == name && !(i.m_worldLevel < Game.m_worldLevel), count);
+            count = stacks.Sum(i => i.m_stack);
             StationShare.Give(view, kind, "", false, stacks, inventory, null);
             return new Put { Count = count, Name = name };
         }

@@ -89,11 +89,11 @@ namespace SortByQoL
         internal static List<ItemDrop.ItemData> Pull(Inventory from, System.Func<ItemDrop.ItemData, bool> which, int count)
         {
             List<ItemDrop.ItemData> items = new List<ItemDrop.ItemData>();
-            // The matching stacks are copied into a list first because RemoveItem changes the
-            // inventory being walked. Each stack gives up to the remaining count: with count 30
-            // and stacks of 20 and 50, the parts are 20 and 10. A stack whose removal fails adds
-            // nothing and does not lower count.
-            foreach (ItemDrop.ItemData stack in from.GetAllItems().Where(which).ToList())
+            // The matching stacks outside Equipment and Quick Slots slots are copied into a list
+            // first because RemoveItem changes the inventory being walked. Each stack gives up to
+            // the remaining count: with count 30 and stacks of 20 and 50, the parts are 20 and 10.
+            // A stack whose removal fails adds nothing and does not lower count.
+            foreach (ItemDrop.ItemData stack in from.GetAllItems().Where(i => !Eqqs.IsSlot(from, i.m_gridPos) && which(i)).ToList())
             {
                 if (count <= 0)
                     break;

@@ -1,8 +1,8 @@
 /*
- * The shared hub: mods register here, under one AppDomain-wide list so that every mod built on
- * ObriNia sees the same hub, with their part counts (HubMod) and their settings pages (HubSettings).
- * Lines gives what the hub shows: each mod's counts, then each category with its entries, locked
- * entries with their note.
+ * The hub: mods register here with their part counts (HubMod) and their settings pages
+ * (HubSettings). The lists are plain statics of this assembly, so only the mods built into it share
+ * them. Lines gives what the hub shows: each page's counts, then each category with its entries,
+ * locked entries with their note.
  */
 using System;
 using System.Collections.Generic;
@@ -50,12 +50,13 @@ namespace ObriNia
         }
 
         /// <summary>The hub's contents as text, one line each: a page, its counts, its categories
-        /// and their entries with their values.</summary>
-        internal static List<string> Lines()
+        /// and their entries with their values; with a name, that page alone.</summary>
+        internal static List<string> Lines(string only)
         {
             var lines = new List<string>();
             foreach (Page page in pages)
             {
+                if (only != null && !page.Name.Equals(only, StringComparison.OrdinalIgnoreCase)) continue;
                 lines.Add(page.Name);
                 foreach (var mod in HubMod.Mods)
                 {

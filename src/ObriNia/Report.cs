@@ -46,7 +46,7 @@ namespace ObriNia
                 mod.Item2(table);
                 lines.Add(mod.Item1 + ": " + string.Join(", ", table.Rows.ToArray()));
             }
-            if (only == null || lines.Count > 0) lines.AddRange(HubSettings.Lines());
+            lines.AddRange(HubSettings.Lines(only));
             return lines;
         }
 

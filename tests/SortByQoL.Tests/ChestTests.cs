@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Host;
 using UnityEngine;
 using UnityEngine.UI;
@@ -57,6 +58,20 @@ namespace SortByQoL.Tests
             Assert.Equal(1, Count(Bag, "Sledge"));
             Assert.Equal(13, Count(Box, "Stone"));
             Assert.Equal(1, world.Chest.m_nview.GetZDO().GetOwner());
+            // A worn sledge stored in the owner's chest arrives as it left; the station does not repair it.
+            SortByQoLPlugin.AutoRepair.Value = false;
+            ItemDrop.ItemData worn = Stack("Sledge", 1);
+            worn.m_durability = 30f;
+            worn.m_crafterName = "Ann";
+            worn.m_customData["rune"] = "fire";
+            worn.m_worldLevel = 2;
+            Bag.AddItem(worn, 1, 7, 3);
+            world.Chest.m_nview.GetZDO().SetOwner(2);
+            world.Run("key Escape");
+            world.Run("key E");
+            world.Gui.m_container.Find("SBQ_StoreAll").GetComponent<Button>().onClick.Invoke();
+            ItemDrop.ItemData stored = Box.GetAllItems().Single(i => i.m_crafterName == "Ann");
+            Assert.Equal((30f, "fire", 2), (stored.m_durability, stored.m_customData["rune"], stored.m_worldLevel));
         }
     }
 }

@@ -60,14 +60,14 @@ namespace SortByQoL.Tests
         {
             World.Tick(1);
             List<string> report = Typed("modreport SortByQoL");
-            Assert.Equal("SortByQoL: Patches: 67/67, Typing guard: 6/6", report[0]);
+            Assert.Equal("SortByQoL: Patches: 70/70, Typing guard: 6/6", report[0]);
             Assert.Contains("  [Keys]", report);
             Assert.Contains("    QuickStackKey = P", report);
             ZNet.instance.m_isServer = false;
             var server = new ZNetPeer();
             ZNet.instance.OnNewConnection(server);
             server.m_rpc.Invoke("SortByQoL_Stack", 2);
-            Assert.Contains("    StackMultiplier = 1 (locked: (Set by the server.))", Typed("modreport"));
+            Assert.Contains("    StackMultiplier = 1 (locked: Set by the server.)", Typed("modreport"));
             Assert.Equal(new[] { "No mod named nosuch in the hub. Use: modreport [mod]" }, Typed("modreport nosuch"));
         }
 

@@ -1,13 +1,28 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
 using Host;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
+namespace EquipmentAndQuickSlots
+{
+    /// <summary>The slot question that Eqqs asks: cell (1,1) is a slot.</summary>
+    public static class Slots
+    {
+        public static bool IsGridPositionASlot(Vector2i pos) => pos.x == 1 && pos.y == 1;
+    }
+}
+
 namespace SortByQoL.Tests
 {
+    [BepInPlugin("example.mods.equipmentandquickslots", "Equipment and Quick Slots", "1.0.0")]
+    public class QuickSlotsPlugin : BaseUnityPlugin { }
+
     /// <summary>The inventory's jobs, with the chest beside the player open.</summary>
     public class InventoryTests : WorldTest
     {
@@ -67,6 +82,35 @@ namespace SortByQoL.Tests
             world.Gui.m_player.Find("SBQ_Star").GetComponent<Button>().onClick.Invoke();
             world.Run("key P");
             Assert.Equal(0, Count(Bag, "Stone"));
+        }
+
+        [Fact]
+        public void TheMarkMenuClosesWithTheWindow()
+        {
+            world.Gui.m_player.Find("SBQ_Star").GetComponent<Button>().onClick.Invoke();
+            ClickSlot(world.Gui.m_playerGrid, 1, 1);
+            world.Run("key Escape");
+            Assert.False(world.Gui.m_inventoryRoot.Find("SBQ_MarkMenu").gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void AnEquipmentSlotKeepsItsItemThroughQuickStack()
+        {
+            Chainloader.Load<QuickSlotsPlugin>();
+            ForgetSlots();
+            try
+            {
+                world.Run("key P");
+                Assert.Equal(10, Count(Bag, "Stone"));
+            }
+            finally { ForgetSlots(); }
+        }
+
+        /// <summary>Eqqs looks the plug-in up once a process; each world of the tests starts it again.</summary>
+        private static void ForgetSlots()
+        {
+            typeof(Eqqs).GetField("looked", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            typeof(Eqqs).GetField("isSlot", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
 
         [Fact]
