@@ -1,7 +1,7 @@
 /*
  * The host's part: points BepInEx's paths at a folder, builds a small world (the player with an
- * inventory, a chest near a workbench, a smelter, items and recipes in ObjectDB, the inventory
- * window and the console), loads the plug-in through the Chainloader and ticks frames.
+ * inventory, a chest near a workbench, a smelter, a fire, a cooking station, items and recipes in
+ * ObjectDB, the inventory window and the console), loads the plug-in through the Chainloader and ticks frames.
  */
 using System.IO;
 using System.Linq;
@@ -19,6 +19,8 @@ namespace Host
         public Piece Wall;
         public CraftingStation Workbench;
         public Smelter Smelter;
+        public Fireplace Fire;
+        public CookingStation Spit;
         public InventoryGui Gui;
         public Console Console;
         public SortByQoLPlugin Plugin;
@@ -88,12 +90,15 @@ namespace Host
             new GameObject("ObjectDB").AddComponent<ObjectDB>();
             new GameObject("ZoneSystem").AddComponent<ZoneSystem>();
             new GameObject("Game").AddComponent<Game>();
+            new GameObject("EnvMan").AddComponent<EnvMan>();
             w.Console = new GameObject("Console").AddComponent<Console>();
             var wood = Item("Wood", ItemDrop.ItemData.ItemType.Material, 50);
             var stone = Item("Stone", ItemDrop.ItemData.ItemType.Material, 50);
             var copper = Item("CopperOre", ItemDrop.ItemData.ItemType.Material, 50);
             var coal = Item("Coal", ItemDrop.ItemData.ItemType.Material, 50);
             var arrow = Item("ArrowWood", ItemDrop.ItemData.ItemType.Ammo, 100);
+            var meat = Item("RawMeat", ItemDrop.ItemData.ItemType.Material, 20);
+            var cooked = Item("CookedMeat", ItemDrop.ItemData.ItemType.Consumable, 20);
 
             w.Workbench = new GameObject("piece_workbench").AddComponent<CraftingStation>();
             w.Workbench.m_name = "$piece_workbench";
@@ -124,6 +129,7 @@ namespace Host
             w.Player.m_inventory.AddItem(Stack(stone, 10), 10, 1, 1);
             w.Player.m_inventory.AddItem(Stack(coal, 5), 5, 2, 1);
             w.Player.m_inventory.AddItem(Stack(arrow, 20), 20, 3, 1);
+            w.Player.m_inventory.AddItem(Stack(meat, 3), 3, 5, 1);
 
             w.Chest = MakeChest("piece_chest_wood", new Vector3(2f, 0f, 0f));
             Give(w.Chest.m_inventory, stone, 15);
@@ -142,6 +148,19 @@ namespace Host
             w.Smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = copper, m_to = copper });
             w.Smelter.m_addWoodSwitch = Rect("add_wood", smelter.transform).gameObject.AddComponent<Switch>();
             w.Smelter.m_addOreSwitch = Rect("add_ore", smelter.transform).gameObject.AddComponent<Switch>();
+
+            // A fire that burns wood and a spit with two slots for raw meat, beside the player.
+            var fire = new GameObject("fire_pit");
+            fire.transform.position = new Vector3(0f, 0f, 2f);
+            fire.AddComponent<ZNetView>();
+            w.Fire = fire.AddComponent<Fireplace>();
+            w.Fire.m_fuelItem = wood;
+            var spit = new GameObject("cooking_station");
+            spit.transform.position = new Vector3(0f, 0f, 3f);
+            spit.AddComponent<ZNetView>();
+            w.Spit = spit.AddComponent<CookingStation>();
+            w.Spit.m_slots = new[] { Rect("slot0", spit.transform), Rect("slot1", spit.transform) };
+            w.Spit.m_conversion.Add(new Smelter.ItemConversion { m_from = meat, m_to = cooked });
 
             var gui = new GameObject("InventoryGui");
             w.Gui = gui.AddComponent<InventoryGui>();
@@ -208,10 +227,12 @@ namespace Host
         }
 
         /// <summary>Runs one line of the host's input: `key KeyCode` presses that key for one
-        /// frame, any other line runs in the game's console.</summary>
+        /// frame, `look name` turns the player to the object of that name, any other line runs in
+        /// the game's console.</summary>
         public void Run(string line)
         {
-            if (line.StartsWith("key "))
+            if (line.StartsWith("look ")) Player.m_hovering = GameObject.Find(line.Substring(5));
+            else if (line.StartsWith("key "))
             {
                 // `key LeftShift E` holds the first keys while the last one is pressed.
                 KeyCode[] keys = line.Substring(4).Split(' ', System.StringSplitOptions.RemoveEmptyEntries).Select(k => System.Enum.Parse<KeyCode>(k)).ToArray();

@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 
 namespace UnityEngine
 {
@@ -104,9 +105,24 @@ namespace UnityEngine
             base.OnDestroyed();
         }
 
+        /// <summary>Copies the tree as Unity's Instantiate does: references inside the tree point
+        /// at their copies, and every copy wakes once all are made.</summary>
         internal GameObject CloneTree(Transform parent)
         {
+            var copies = new Dictionary<Object, Object>();
+            GameObject copy = CloneTree(parent, copies);
+            foreach (Component c in copies.Values.OfType<Component>().Where(c => !(c is Transform)))
+                for (Type type = c.GetType(); type != typeof(Component); type = type.BaseType)
+                    foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        if (field.GetValue(c) is Object target && copies.TryGetValue(target, out Object mapped)) field.SetValue(c, mapped);
+            foreach (Component c in copies.Values.OfType<Component>().Where(c => !(c is Transform)).ToList()) Engine.Call(c, "Awake");
+            return copy;
+        }
+
+        private GameObject CloneTree(Transform parent, Dictionary<Object, Object> copies)
+        {
             var copy = new GameObject(name);
+            copies[this] = copy;
             copy.activeSelfValue = activeSelfValue;
             copy.tag = tag;
             copy.layer = layer;
@@ -116,6 +132,7 @@ namespace UnityEngine
                 {
                     Transform nt = t is RectTransform ? copy.AddComponent<RectTransform>() : copy.transform;
                     t.CopyTo(nt);
+                    copies[t] = nt;
                     continue;
                 }
                 var nc = (Component)c.MemberwiseCloneObject();
@@ -124,10 +141,10 @@ namespace UnityEngine
                 if (nc is MonoBehaviour mb) mb.started = false;
                 Live.Add(nc);
                 copy.components.Add(nc);
+                copies[c] = nc;
             }
-            foreach (Transform child in transform.children.ToList()) child.gameObject.CloneTree(copy.transform);
+            foreach (Transform child in transform.children.ToList()) child.gameObject.CloneTree(copy.transform, copies);
             copy.transform.SetParent(parent, false);
-            foreach (Component c in copy.components.ToList()) if (!(c is Transform)) Engine.Call(c, "Awake");
             return copy;
         }
     }

@@ -241,12 +241,15 @@ public class InventoryGui : MonoBehaviour
     /// <summary>The host picks a row of the recipe list.</summary>
     public void SetRecipe(int index) { m_selectedRecipe = m_availableRecipes[index]; }
 
-    /// <summary>Shows the selected recipe's cost and runs the craft once its timer is up.</summary>
+    /// <summary>Shows the selected recipe's cost, the craft button while no craft is under way and
+    /// the progress panel while one is, and runs the craft once its timer is up.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateRecipe(Player player, float dt)
     {
         if (m_selectedRecipe.Recipe == null) return;
         SetupRequirementList(m_selectedRecipe.ItemData != null ? m_selectedRecipe.ItemData.m_quality + 1 : 1, player, true, m_multiCraftAmount);
+        m_craftButton.gameObject.SetActive(m_craftTimer < 0f);
+        m_craftProgressPanel.gameObject.SetActive(m_craftTimer >= 0f);
         if (m_craftTimer < 0f) return;
         m_craftTimer += dt;
         DoCrafting(player);
@@ -310,8 +313,14 @@ public class InventoryGui : MonoBehaviour
         UpdateCraftingPanel();
     }
 
+    /// <summary>Asks the open container's owner for all of its items.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnTakeAll() { }
+    public void OnTakeAll()
+    {
+        if (Player.m_localPlayer == null || Player.m_localPlayer.IsTeleporting() || m_currentContainer == null) return;
+        SetupDragItem(null, null, 1);
+        m_currentContainer.TakeAll(Player.m_localPlayer);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos, InventoryGrid.Modifier mod)

@@ -18,7 +18,37 @@ public class Container : MonoBehaviour, Interactable
     private bool inUse;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Awake() { m_nview = GetComponent<ZNetView>(); m_inventory.m_onChanged += Save; }
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_inventory.m_onChanged += Save;
+        if (m_nview == null) return;
+        m_nview.Register<long>("RequestTakeAll", RPC_RequestTakeAll);
+        m_nview.Register<bool>("TakeAllRespons", RPC_TakeAllRespons);
+    }
+
+    /// <summary>Take all goes through the owner, who hands the container over to the asker.</summary>
+    public bool TakeAll(Humanoid character)
+    {
+        m_nview.InvokeRPC("RequestTakeAll", ((Player)character).GetPlayerID());
+        return true;
+    }
+
+    private void RPC_RequestTakeAll(long uid, long playerID)
+    {
+        m_nview.GetZDO().SetOwner(uid);
+        m_nview.InvokeRPC("TakeAllRespons", true);
+    }
+
+    /// <summary>On the asker, now the owner: every item that fits moves into the player's bag.</summary>
+    private void RPC_TakeAllRespons(long uid, bool granted)
+    {
+        if (!granted || Player.m_localPlayer == null) return;
+        Load();
+        Inventory bag = Player.m_localPlayer.GetInventory();
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToList())
+            if (bag.AddItem(item)) m_inventory.RemoveItem(item);
+    }
 
     /// <summary>Keeps the items in the ZDO, as the owner does after every change.</summary>
     private void Save()
@@ -143,7 +173,8 @@ public class Smelter : FuelStation
     public void SetAnimation(bool active) { }
 }
 
-public class Fireplace : FuelStation
+/// <summary>Using a fire puts one fuel item from the user's inventory in, while there is room.</summary>
+public class Fireplace : FuelStation, Interactable
 {
     public ItemDrop m_fuelItem;
     public float m_maxFuel = 10f;
@@ -155,9 +186,20 @@ public class Fireplace : FuelStation
     private void Awake() { Setup(); }
 
     protected override float FuelRoom() => m_maxFuel;
+
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        string fuel = m_fuelItem.m_itemData.m_shared.m_name;
+        if (hold || !m_canRefill || GetFuel() + 1f > m_maxFuel || !user.GetInventory().HaveItem(fuel)) return false;
+        user.GetInventory().RemoveItem(fuel, 1);
+        m_nview.InvokeRPC("RPC_AddFuel");
+        return true;
+    }
 }
 
-public class CookingStation : FuelStation
+/// <summary>Using a cooking station puts the first item it can cook from the user's inventory on a
+/// free slot.</summary>
+public class CookingStation : FuelStation, Interactable
 {
     public ItemDrop m_fuelItem;
     public int m_maxFuel = 10;
@@ -190,6 +232,15 @@ public class CookingStation : FuelStation
     public bool HaveDoneItem() => false;
     public bool IsFireLit() => !m_requireFire;
     public bool IsItemAllowed(string name) => m_conversion.Any(c => c.m_from != null && c.m_from.gameObject.name == name);
+
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        ItemDrop.ItemData food = user.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && IsItemAllowed(i.m_dropPrefab.name));
+        if (hold || food == null || GetFreeSlot() < 0) return false;
+        user.GetInventory().RemoveItem(food, 1);
+        m_nview.InvokeRPC("RPC_AddItem", food.m_dropPrefab.name, false);
+        return true;
+    }
 }
 
 public class ShieldGenerator : FuelStation

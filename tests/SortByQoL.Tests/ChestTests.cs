@@ -72,6 +72,10 @@ namespace SortByQoL.Tests
             world.Gui.m_container.Find("SBQ_StoreAll").GetComponent<Button>().onClick.Invoke();
             ItemDrop.ItemData stored = Box.GetAllItems().Single(i => i.m_crafterName == "Ann");
             Assert.Equal((30f, "fire", 2), (stored.m_durability, stored.m_customData["rune"], stored.m_worldLevel));
+            // The game's take all asks the owner, who hands the chest over.
+            world.Gui.m_takeAllButton.OnPointerClick(null);
+            Assert.Empty(Box.GetAllItems());
+            Assert.Equal(1, world.Chest.m_nview.GetZDO().GetOwner());
         }
     }
 }

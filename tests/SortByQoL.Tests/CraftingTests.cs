@@ -88,6 +88,12 @@ namespace SortByQoL.Tests
             // Four asked for, 20 wood at 6 each: three made.
             Assert.Equal(1 + 3, Count(world.Player.m_inventory, "Club"));
             Assert.Equal(2, Count(world.Player.m_inventory, "Wood"));
+            // After the batch the craft button is back: a click makes a helmet.
+            world.Gui.SetRecipe(Listed().IndexOf("HelmetLeather"));
+            World.Tick(1);
+            world.Gui.m_craftButton.OnPointerClick(null);
+            World.Tick(2);
+            Assert.Equal(1, Count(world.Player.m_inventory, "HelmetLeather"));
         }
 
         [Fact]

@@ -121,6 +121,8 @@ namespace SortByQoL.Tests
             World.Tick(1);
             Confirm();
             Assert.Equal(0, Count(Bag, "Stone"));
+            // The question was a copy: the game's own dialog keeps its slider.
+            Assert.True(world.Gui.m_splitDialog.m_splitSlider.gameObject.activeSelf);
             ClickSlot(world.Gui.m_playerGrid, 2, 1);
             world.Run("key Delete");
             Confirm();

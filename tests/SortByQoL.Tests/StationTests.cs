@@ -36,6 +36,13 @@ namespace SortByQoL.Tests
             Assert.Equal(2, Count(world.Player.m_inventory, "Coal"));
             World.Tick(1);
             Assert.True(Hud.instance.m_hoverName.transform.Find("SBQ_FuelBar").gameObject.activeSelf);
+            Assert.Contains("Lasts: ", Hud.instance.m_hoverName.text);
+            world.Run("look fire_pit");
+            world.Run("key LeftShift E");
+            Assert.Equal((10f, 10), (world.Fire.GetFuel(), Count(world.Player.m_inventory, "Wood")));
+            world.Run("look cooking_station");
+            world.Run("key LeftShift E");
+            Assert.Equal(1, Count(world.Player.m_inventory, "RawMeat"));
         }
 
         [Fact]
