@@ -1,10 +1,10 @@
 /*
  * Moves items into and out of a chest whose data another client owns by asking that owner, so the
  * chest's inventory is only ever changed by one client. An item travels with its durability,
- * crafter, custom data and world level, so it arrives as it left. Send removes the item from the source and
- * asks the owner to put it in; the owner answers with how many it could not keep, which go back.
- * Fetch asks the owner to take an amount out; the owner answers with what it took, which goes to
- * the asking inventory. ChestWatch keeps the unanswered requests and gives items back when no
+ * crafter, custom data and world level, so it arrives as it left. Send removes the item from the
+ * source and asks the owner to put it in; the owner answers with how many it could not keep, which
+ * go back. Fetch asks the owner to take an amount out; the owner answers with what it took, which
+ * goes to the asking inventory. ChestWatch keeps the unanswered requests and gives items back when no
  * answer can come.
  */
 using System.Linq;
