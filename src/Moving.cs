@@ -32,11 +32,18 @@ namespace SortByQoL
             return pos.x >= 0 && pos.y >= 0 && pos.x < inventory.GetWidth() && pos.y < inventory.GetHeight();
         }
 
+        private static bool InReach(Inventory inventory, Vector2i pos)
+        {
+            // The player's cells that moves may touch: inside the grid, not in row 0 and not an
+            // Equipment and Quick Slots slot.
+            return Shown(inventory, pos) && pos.y >= 1 && !Eqqs.IsSlot(inventory, pos);
+        }
+
         private static bool Free(Inventory inventory, ItemDrop.ItemData item)
         {
-            // A player item may be moved only when it is inside the grid, not in row 0, not in an
-            // Equipment and Quick Slots slot and not marked as a favourite.
-            return Shown(inventory, item.m_gridPos) && item.m_gridPos.y >= 1 && !Eqqs.IsSlot(inventory, item.m_gridPos) && !Marks.IsFavourite(item);
+            // A player item may be moved only from a cell in reach and when it is not marked as a
+            // favourite.
+            return InReach(inventory, item.m_gridPos) && !Marks.IsFavourite(item);
         }
 
         private static int SlotOrder(ItemDrop.ItemData a, ItemDrop.ItemData b)
@@ -359,9 +366,9 @@ namespace SortByQoL
             }
             var player = Player.m_localPlayer;
             var mine = player.GetInventory();
-            // Only partial ammo and consumable stacks in rows 1 and up, outside Equipment and Quick
-            // Slots slots, without custom data are topped up. Unlike QuickStack, favourites are not excluded.
-            var items = InOrder(mine.GetAllItems().Where(i => Shown(mine, i.m_gridPos) && i.m_gridPos.y >= 1 && !Eqqs.IsSlot(mine, i.m_gridPos) && i.m_stack < i.m_shared.m_maxStackSize && (i.m_customData == null || i.m_customData.Count == 0) && (i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo || i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable))).ToList();
+            // Only partial ammo and consumable stacks in cells in reach without custom data are
+            // topped up. Unlike QuickStack, favourites are not excluded.
+            var items = InOrder(mine.GetAllItems().Where(i => InReach(mine, i.m_gridPos) && i.m_stack < i.m_shared.m_maxStackSize && (i.m_customData == null || i.m_customData.Count == 0) && (i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo || i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable))).ToList();
             if (items.Count == 0)
             {
                 Texts.Say(Texts.NothingToRestock);

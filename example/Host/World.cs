@@ -1,7 +1,8 @@
 /*
  * The host's part: points BepInEx's paths at a folder, builds a small world (the player with an
  * inventory, a chest near a workbench, a smelter, a fire, a cooking station, items and recipes in
- * ObjectDB, the inventory window and the console), loads the plug-in through the Chainloader and ticks frames.
+ * ObjectDB, the inventory window and the console), loads the plug-in through the Chainloader and
+ * ticks frames.
  */
 using System.IO;
 using System.Linq;

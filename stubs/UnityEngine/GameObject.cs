@@ -111,11 +111,12 @@ namespace UnityEngine
         {
             var copies = new Dictionary<Object, Object>();
             GameObject copy = CloneTree(parent, copies);
-            foreach (Component c in copies.Values.OfType<Component>().Where(c => !(c is Transform)))
+            List<Component> made = copies.Values.OfType<Component>().Where(c => !(c is Transform)).ToList();
+            foreach (Component c in made)
                 for (Type type = c.GetType(); type != typeof(Component); type = type.BaseType)
                     foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                         if (field.GetValue(c) is Object target && copies.TryGetValue(target, out Object mapped)) field.SetValue(c, mapped);
-            foreach (Component c in copies.Values.OfType<Component>().Where(c => !(c is Transform)).ToList()) Engine.Call(c, "Awake");
+            foreach (Component c in made) Engine.Call(c, "Awake");
             return copy;
         }
 

@@ -130,8 +130,10 @@ public abstract class FuelStation : MonoBehaviour
     protected void Setup()
     {
         m_nview = GetComponent<ZNetView>();
-        m_nview.Register("RPC_AddFuel", sender => { if (GetFuel() + 1 <= FuelRoom()) m_nview.GetZDO().Set(ZDOVars.s_fuel, GetFuel() + 1f); });
+        m_nview.Register("RPC_AddFuel", sender => { if (HasRoom()) m_nview.GetZDO().Set(ZDOVars.s_fuel, GetFuel() + 1f); });
     }
+
+    protected bool HasRoom() => GetFuel() + 1 <= FuelRoom();
 
     protected abstract float FuelRoom();
     public float GetFuel() => m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f);
@@ -190,7 +192,7 @@ public class Fireplace : FuelStation, Interactable
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         string fuel = m_fuelItem.m_itemData.m_shared.m_name;
-        if (hold || !m_canRefill || GetFuel() + 1f > m_maxFuel || !user.GetInventory().HaveItem(fuel)) return false;
+        if (hold || !m_canRefill || !HasRoom() || !user.GetInventory().HaveItem(fuel)) return false;
         user.GetInventory().RemoveItem(fuel, 1);
         m_nview.InvokeRPC("RPC_AddFuel");
         return true;
