@@ -560,7 +560,7 @@ namespace SortByQoL
             Join(items, inventory);
             items.Sort(Compare);
             // Slots held by items that are not sorted stay occupied and are left out of the free
-            // list.
+            // list, and so are the player's cells out of reach and favourite slots.
             var kept = new HashSet<Vector2i>(inventory.GetAllItems().Where(i => !items.Contains(i)).Select(i => i.m_gridPos));
             var free = new List<Vector2i>();
             // Fills slots from the bottom row upward and left to right. In an 8-wide, 4-tall
@@ -570,7 +570,7 @@ namespace SortByQoL
                 for (var col = 0; col < inventory.GetWidth(); col++)
                 {
                     var pos = new Vector2i(col, row);
-                    if (!kept.Contains(pos) && (!player || !Marks.IsFavouriteSlot(pos)))
+                    if (!kept.Contains(pos) && (!player || InReach(inventory, pos) && !Marks.IsFavouriteSlot(pos)))
                     {
                         free.Add(pos);
                     }

@@ -166,11 +166,13 @@ public class Inventory
     /// nothing added, when it does not fit whole.</summary>
     public bool AddItem(ItemDrop.ItemData item)
     {
-        int room = m_inventory.Where(i => i != item && i.m_shared.m_name == item.m_shared.m_name && i.m_quality == item.m_quality)
+        // Stacks join only with the same name, quality and world level, as in the game.
+        Func<ItemDrop.ItemData, bool> joins = i => i.m_shared.m_name == item.m_shared.m_name && i.m_quality == item.m_quality && i.m_worldLevel == item.m_worldLevel;
+        int room = m_inventory.Where(i => i != item && joins(i))
             .Sum(i => i.m_shared.m_maxStackSize - i.m_stack) + GetEmptySlots() * item.m_shared.m_maxStackSize;
         if (room < item.m_stack) return false;
         int left = item.m_stack;
-        foreach (ItemDrop.ItemData same in m_inventory.Where(i => i.m_shared.m_name == item.m_shared.m_name && i.m_quality == item.m_quality).ToList())
+        foreach (ItemDrop.ItemData same in m_inventory.Where(joins).ToList())
         {
             int put = Math.Min(left, same.m_shared.m_maxStackSize - same.m_stack);
             same.m_stack += put;

@@ -11,10 +11,10 @@ using Xunit;
 
 namespace EquipmentAndQuickSlots
 {
-    /// <summary>The slot question that Eqqs asks: cell (1,1) is a slot.</summary>
+    /// <summary>The slot question that Eqqs asks: cells (1,1) and (1,3) are slots.</summary>
     public static class Slots
     {
-        public static bool IsGridPositionASlot(Vector2i pos) => pos.x == 1 && pos.y == 1;
+        public static bool IsGridPositionASlot(Vector2i pos) => pos.x == 1 && (pos.y == 1 || pos.y == 3);
     }
 }
 
@@ -94,7 +94,7 @@ namespace SortByQoL.Tests
         }
 
         [Fact]
-        public void AnEquipmentSlotKeepsItsItemThroughQuickStack()
+        public void EquipmentSlotsAreLeftAloneByQuickStackAndSort()
         {
             Chainloader.Load<QuickSlotsPlugin>();
             ForgetSlots();
@@ -102,6 +102,10 @@ namespace SortByQoL.Tests
             {
                 world.Run("key P");
                 Assert.Equal(10, Count(Bag, "Stone"));
+                // Sort fills the bottom row from the left, past the empty slot cell.
+                world.Gui.m_player.Find("SBQ_MiniSort").GetComponent<Button>().onClick.Invoke();
+                Assert.NotNull(Bag.GetItemAt(0, 3));
+                Assert.Null(Bag.GetItemAt(1, 3));
             }
             finally { ForgetSlots(); }
         }
