@@ -47,7 +47,7 @@ namespace SortByQoL.Tests
             World.Tick(2);
             Transform list = Hud.instance.m_rootObject.transform.Find("SortByQoL_PickupList");
             Assert.Single(list.GetComponentsInChildren<RectTransform>().Where(r => r.name == "line" && r.gameObject.activeSelf));
-            Assert.Equal(23, world.Player.m_inventory.CountItems("$item_wood"));
+            Assert.Equal(23, Count(world.Player.m_inventory, "Wood"));
         }
     }
 }
