@@ -139,6 +139,11 @@ namespace SortByQoL
         }
 
 
+        /// <summary>
+        /// The block's log source, made on the first print and used again for every later one.
+        /// </summary>
+        private static ManualLogSource blockSource;
+
         // The log files get the block as plain text; BepInEx's console gets it in colour.
         private static void Write(List<Line> lines)
         {
@@ -146,7 +151,7 @@ namespace SortByQoL
             foreach (var line in lines)
                 plain.Append('\n').Append(string.Concat(line.Select(p => p.Key).ToArray()).TrimEnd());
 
-            var source = BepInEx.Logging.Logger.CreateLogSource("Gardemex");
+            var source = blockSource ?? (blockSource = BepInEx.Logging.Logger.CreateLogSource("Gardemex"));
             TextWriter stream = null;
             MethodInfo setColour = null;
             try

@@ -299,17 +299,22 @@ namespace SortByQoL
       private static bool waiting;
       private static InventoryGui ownFor;
       /// <summary>
-      /// Captured the first time a window is seen, so turning the feature off hands the game its
-      /// own amount back.
+      /// Captured the first time a window is seen and on every update while the feature is off, so
+      /// turning the feature off hands the game its own amount back.
       /// </summary>
       private static int ownAmount;   // the game's own amount from before
+      /// <summary>
+      /// Whether the last update held the game's amount at one.
+      /// </summary>
+      private static bool holding;
 
       private static void Prefix(InventoryGui __instance)
       {
         // the game's own multi craft amount stays at one while the feature is
         // on; otherwise it gets back what it held.
-        if (ownFor != __instance) { ownFor = __instance; ownAmount = __instance.m_multiCraftAmount; }
-        __instance.m_multiCraftAmount = SortByQoLPlugin.MultiOn.Value ? 1 : ownAmount;
+        if (ownFor != __instance || !holding) { ownFor = __instance; ownAmount = __instance.m_multiCraftAmount; }
+        holding = SortByQoLPlugin.MultiOn.Value;
+        __instance.m_multiCraftAmount = holding ? 1 : ownAmount;
 
         // whether a craft of the batch finished before this update
         waiting = finished;

@@ -2,8 +2,8 @@
  * Lets a recipe be pinned or unpinned by clicking a nail on its card, and keeps the pinned set for
  * each character. A pin is the name of the recipe item's game object. Pins are stored in the
  * player's custom data as one sorted, comma-joined string and read back lazily whenever the local
- * player changes. Decorate adds the nail once per card and only recolours it on later calls; a
- * click toggles the pin and then asks Drawer to rebuild. The nail picture is loaded from a
+ * player changes. Decorate adds the nail once per card and on later calls recolours it and points
+ * it at the card's recipe; a click toggles the pin and then asks Drawer to rebuild. The nail picture is loaded from a
  * built-in resource, or drawn in code when that fails, and made only once.
  */
 using System;
@@ -82,7 +82,7 @@ namespace SortByQoL
         player.m_customData[DataKey] = string.Join(",", set.OrderBy((string s) => s).ToArray());
     }
 
-    // The nail on a recipe card, made once per card and recoloured after that.
+    // The nail on a recipe card, made once per card and recoloured and re-aimed after that.
     internal static void Decorate(Entry e)
     {
       // Nothing is added while pinning is off or the card lacks an element or recipe.
@@ -91,9 +91,12 @@ namespace SortByQoL
       Transform existing = e.Element.transform.Find("SBQ_Pin");
       if (existing != null)
       {
-        // the card may show another recipe since
+        // the card may show another recipe since, so the tint and the nail's recipe are set again
         Image image0 = existing.GetComponent<Image>();
         if (image0 != null) image0.color = Has(e.Recipe) ? Pinned : Faint;
+        Button b0 = existing.GetComponent<Button>();
+        Recipe shown = e.Recipe;
+        if (b0 != null) { b0.onClick.RemoveAllListeners(); b0.onClick.AddListener(() => { Toggle(shown); Drawer.Rebuild(); }); }
         return;
       }
 

@@ -1257,8 +1257,9 @@ namespace SortByQoL.Loot
                 return item != null ? item.Name : name;
             }, StringComparer.CurrentCultureIgnoreCase));
             list.Set(Enumerable.Repeat(LineH, listed.Count).ToList(), Enumerable.Repeat(0, listed.Count).ToList(), false);
-            countText.text = Texts.LootCount(listed.Count);
-            emptyText.text = listed.Count == 0 ? Texts.LootEmpty : "";
+            // As in Draw, the count stays blank and the hint says so while the filter is off.
+            countText.text = LootData.Active >= 0 ? Texts.LootCount(listed.Count) : "";
+            emptyText.text = LootData.Active < 0 ? Texts.LootOff : listed.Count == 0 ? Texts.LootEmpty : "";
 
             // Rebinding runs BindGridRow again on the shown rows, which repaints every box's mark
             // from LootData.

@@ -251,6 +251,7 @@ namespace ObriNia
                     frame.color = new Color(colour.r, colour.g, colour.b, 0f);
                     var shadow = holder.gameObject.AddComponent<Outline>();
                     shadow.effectColor = new Color(colour.r, colour.g, colour.b, 0.9f);
+                    shadow.useGraphicAlpha = false; // the frame itself is clear
                     shadow.effectDistance = new Vector2(2f, -2f);
                 }
                 // As the first child, the frame draws before the label, so it stays underneath it.

@@ -150,6 +150,7 @@ namespace UnityEngine.UI
     {
         public Color effectColor { get; set; }
         public Vector2 effectDistance { get; set; }
+        public bool useGraphicAlpha { get; set; } = true;
     }
 
     public struct Navigation

@@ -71,6 +71,12 @@ namespace SortByQoL.Tests
             Assert.Equal("Mace", Listed()[0]);
             world.Gui.m_availableRecipes[0].InterfaceElement.transform.Find("SBQ_Pin").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
             Assert.Equal("Club", Listed()[0]);
+            // A card that shows another recipe since pins the one it shows.
+            Recipe helmet = world.Gui.m_availableRecipes[Listed().IndexOf("HelmetLeather")].Recipe;
+            GameObject card = world.Gui.m_availableRecipes[Listed().IndexOf("Sledge")].InterfaceElement;
+            Pins.Decorate(new Entry { Element = card, Recipe = helmet });
+            card.transform.Find("SBQ_Pin").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Assert.True(Pins.Has(helmet));
         }
 
         [Fact]
@@ -94,6 +100,12 @@ namespace SortByQoL.Tests
             world.Gui.m_craftButton.OnPointerClick(null);
             World.Tick(2);
             Assert.Equal(1, Count(world.Player.m_inventory, "HelmetLeather"));
+            // With the feature off, the game's own amount is the player's to change.
+            SortByQoLPlugin.MultiOn.Value = false;
+            World.Tick(1);
+            world.Gui.m_multiCraftAmount = 3;
+            World.Tick(1);
+            Assert.Equal(3, world.Gui.m_multiCraftAmount);
         }
 
         [Fact]
