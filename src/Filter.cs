@@ -1,111 +1,118 @@
 /*
- * Holds the crafting list's filter choices in static fields. Begin copies them into a View each
- * time the list is built, and Pass and InScope then test each recipe against that View. Begin
- * drops a group, kind or biome that is out of range or would show nothing, without changing the
- * stored choice.
+ * Holds the recipe filter as static state that the drawer edits, and turns it into a View once for
+ * each pass over the recipes. Begin reads Search, Group, Kind, Biome and FoodMode, splits the
+ * search into lowercase words and drops any group, kind or biome the model has nothing to show.
+ * InScope and Pass then test each recipe against that view only, so changing the statics mid-pass
+ * cannot mix two settings. Food tabs use only FoodMode and the words.
  */
-using System;
 using System.Linq;
 
-namespace SortByQoL
+namespace SortByQoL;
+
+/// <summary>The drawer's filter, and the one test every surface uses.</summary>
+internal static class Filter
 {
-    // The crafting list's search words, group, kind and biome filters, and the food mode.
-    // Reset() clears them all.
-    internal static class Filter
+    internal static Rank.Group Group = Rank.Group.None;
+    /// <summary>-1 for all kinds.</summary>
+    internal static int Kind = -1;
+    /// <summary>-1 for all biomes.</summary>
+    internal static int Biome = -1;
+    /// <summary>
+    /// Begin and Pass read 0 as no sorting for food, and 3 as keeping only food whose eitr is above
+    /// zero.
+    /// </summary>
+    internal static int FoodMode;
+    internal static string Search = "";
+    internal static string Expanded = "";
+    internal static bool BiomeExpanded;
+
+    /// <summary>
+    /// With every field back at its declared value, the next Begin neither filters nor sorts.
+    /// </summary>
+    internal static void Reset()
     {
-        internal static Rank.Group Group = Rank.Group.None;
-        internal static int Kind = -1;
-        internal static int Biome = -1;
-        internal static string Search = "";
-        internal static string Expanded = "";
-        internal static int FoodMode;
-        internal static bool BiomeExpanded;
+        Group = Rank.Group.None;
+        Kind = -1;
+        Biome = -1;
+        FoodMode = 0;
+        Search = "";
+        Expanded = "";
+        BiomeExpanded = false;
+    }
 
-        internal sealed class View
+    /// <summary>The settings a hand takes, settled once rather than once for each
+    /// recipe.</summary>
+    internal sealed class View
+    {
+        public int TopBiome;
+        public int FoodMode;
+        public bool Food;
+        public bool Filtering;
+        public bool Sorting;
+        public Rank.Group Group;
+        public int Kind = -1;
+        public int Biome = -1;
+        public string[] Words = System.Array.Empty<string>();
+    }
+
+    /// <summary>Settles the filter once for a run over the recipes, and stops
+    /// Group, Kind or Biome from leaving the list behind when the tab had no
+    /// recipes to show them over.</summary>
+    internal static View Begin(bool food, Model model, int topBiome)
+    {
+        var view = new View { Food = food, TopBiome = topBiome };
+        // Splitting on spaces with empty entries removed turns a null or blank search into no
+        // words, and "Iron  Sword" into iron and sword.
+        view.Words = (Search ?? "").Split(new[] { ' ' },
+            System.StringSplitOptions.RemoveEmptyEntries).Select(w => w.ToLowerInvariant()).ToArray();
+        if (food)
         {
-            public bool Food;
-            public Rank.Group Group;
-            public int TopBiome;
-            public int Kind = -1;
-            public int Biome = -1;
-            public int FoodMode;
-            public string[] Words = new string[0];
-            public bool Filtering;
-            public bool Sorting;
-        }
-
-
-        internal static void Reset()
-        {
-            Group = Rank.Group.None;
-            Kind = -1;
-            Biome = -1;
-            FoodMode = 0;
-            Search = "";
-            Expanded = "";
-            BiomeExpanded = false;
-        }
-
-
-        internal static View Begin(bool food, Model model, int topBiome)
-        {
-            var view = new View { Food = food, TopBiome = topBiome };
-            // Splits on spaces, drops empty pieces and lower-cases the rest: "  Bronze  axe" gives
-            // bronze and axe.
-            view.Words = (Search ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(w => w.ToLowerInvariant()).ToArray();
-            if (food)
-            {
-                view.FoodMode = FoodMode;
-                // In food mode only the words and mode 3 filter, and any non-zero mode sorts.
-                view.Filtering = view.Words.Length != 0 || food && view.FoodMode == 3;
-                view.Sorting = food && view.FoodMode != 0;
-            }
-            else
-            {
-                // The group is kept only if the model counts recipes in it, and the kind only
-                // within 0 to 15 and with recipes of that kind in the group.
-                if (Group != Rank.Group.None && model.Total[(int)Group] > 0)
-                {
-                    view.Group = Group;
-                    if (Kind >= 0 && Kind < 16 && model.Kinds[(int)Group][Kind] > 0) view.Kind = Kind;
-                }
-                if (Biome >= 0 && Biome <= topBiome) view.Biome = Biome;
-                view.Filtering = view.Words.Length != 0 || view.Group != Rank.Group.None || view.Biome >= 0;
-                view.Sorting = view.Group != Rank.Group.None || view.Biome >= 0;
-            }
+            view.FoodMode = FoodMode;
+            view.Filtering = view.Words.Length > 0 || view.FoodMode == 3;
+            view.Sorting = view.FoodMode != 0;
             return view;
         }
-
-
-        // Whether the recipe's placed item belongs to the chosen group and kind.
-        internal static bool InScope(View v, Recipe r)
+        // Group survives only while the model counts recipes in it, and Kind only inside it: Kind
+        // must lie in 0 to 15 and have recipes in that group, or the view keeps -1 and shows the
+        // whole group.
+        if (Group != Rank.Group.None && model.Total[(int)Group] > 0)
         {
-            // Group and kind are tested on what Rank.Placed returns, not on the Rank.Shared value
-            // that Pass uses.
-            if (v.Food || v.Group == Rank.Group.None) return true;
-            var shared = Rank.Placed(r);
-            if (shared == null) return false;
-            if (!Rank.InGroup(shared, v.Group)) return false;
-            return v.Kind < 0 || Rank.KindOf(shared, v.Group) == v.Kind;
+            view.Group = Group;
+            if (Kind >= 0 && Kind < 16 && model.Kinds[(int)Group][Kind] > 0) view.Kind = Kind;
         }
+        // With topBiome 3, a stored Biome of 5 leaves the view at -1, meaning all biomes.
+        if (Biome >= 0 && Biome <= topBiome) view.Biome = Biome;
+        view.Filtering = view.Words.Length > 0 || view.Group != Rank.Group.None || view.Biome >= 0;
+        // Words narrow the list but never reorder it.
+        view.Sorting = view.Group != Rank.Group.None || view.Biome >= 0;
+        return view;
+    }
 
+    /// <summary>In the scope the chosen group and kind alone draw, before the
+    /// search and the biome.</summary>
+    internal static bool InScope(View v, Recipe r)
+    {
+        if (v.Food || v.Group == Rank.Group.None) return true;
+        var s = Rank.Placed(r);
+        if (s == null || !Rank.InGroup(s, v.Group)) return false;
+        return v.Kind < 0 || Rank.KindOf(s, v.Group) == v.Kind;
+    }
 
-        internal static bool Pass(View v, Recipe r)
+    internal static bool Pass(View v, Recipe r)
+    {
+        // A recipe without shared item data never passes on any tab.
+        var make = Rank.Shared(r);
+        if (make == null) return false;
+        if (v.Words.Length > 0)
         {
-            var shared = Rank.Shared(r);
-            if (shared == null) return false;
-            if (v.Words.Length != 0)
-            {
-                var name = Rank.DisplayName(r).ToLowerInvariant();
-                // Every word must appear in the name: bronze axe matches "Bronze Axe" but not
-                // "Bronze Nails".
-                foreach (var word in v.Words) if (!name.Contains(word)) return false;
-            }
-            // Food mode 3 keeps only items with eitr above zero; other modes keep every food whose
-            // name matches.
-            if (v.Food) return v.FoodMode != 3 || shared.m_foodEitr > 0f;
-            return InScope(v, r) && (v.Biome < 0 || Rank.BiomeTier(r) == v.Biome);
+            // The displayed name.
+            var name = Rank.DisplayName(r).ToLowerInvariant();
+            // Every word must appear somewhere in the name, in any order.
+            foreach (var w in v.Words)
+                if (!name.Contains(w)) return false;
         }
+        if (v.Food)
+            return v.FoodMode != 3 || make.m_foodEitr > 0f;
+        return InScope(v, r) && (v.Biome < 0 || Rank.BiomeTier(r) == v.Biome);
     }
 }

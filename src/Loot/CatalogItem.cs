@@ -1,8 +1,9 @@
 /*
- * Plain data for one catalogue entry: prefab, game object, item data, icon, names, search text,
- * tier and type.
+ * Holds one droppable item's entry: its prefab name and object, item data, icon, display name,
+ * search text, and tier and type numbers.
  */
 using System;
+using BepInEx.Configuration;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
@@ -10,16 +11,15 @@ using UnityEngine.UI;
 
 namespace SortByQoL.Loot;
 
+/// <summary>One item the game could drop</summary>
 internal sealed class CatalogItem
 {
     public string Prefab;
-    public GameObject Object;
-
+    public GameObject Object; // the prefab itself
     public ItemDrop.ItemData Data;
     public Sprite Icon;
     public string Name;
     public string Search;
-
     public int Tier;
     public int Type;
 }

@@ -1,6 +1,6 @@
 /*
  * The rest of Marks: favourite slot positions, kept in the player's custom data beside the sets
- * that Marks.cs reads in Load, and a tooltip postfix that adds a hint line to a marked item.
+ * that Marks reads in Load, and a tooltip postfix that adds a hint line to a marked item.
  */
 using System.Collections.Generic;
 using HarmonyLib;
