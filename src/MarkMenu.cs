@@ -155,11 +155,11 @@ namespace SortByQoL
                 Marks.Kind what = (Marks.Kind)k;
                 Button row = Buttons.Copy(gui, panel, "row" + k,
                     k == Destroy ? Texts.MarkDestroy : Words(what), delegate { Choose(at); });
-                RectTransform at2 = (RectTransform)row.transform;
-                at2.pivot = new Vector2(0f, 1f);
-                at2.anchorMin = at2.anchorMax = new Vector2(0f, 1f);
-                at2.sizeDelta = new Vector2(Width, Row);
-                at2.localScale = Vector3.one;
+                RectTransform rowRect = (RectTransform)row.transform;
+                rowRect.pivot = new Vector2(0f, 1f);
+                rowRect.anchorMin = rowRect.anchorMax = new Vector2(0f, 1f);
+                rowRect.sizeDelta = new Vector2(Width, Row);
+                rowRect.localScale = Vector3.one;
 
                 // What Valheim drew on it has to go; its buttons are dialogue ones and the
                 // height it puts the word at is nowhere near this.
@@ -288,11 +288,11 @@ namespace SortByQoL
             // Beside the item that was clicked, its top at the item's top.
             RectTransform element = (RectTransform)grid.m_elements[index].transform;
             element.GetWorldCorners(corners);
-            // World corners run bottom-left, top-left, top-right, bottom-right, so right holds the
-            // slot's top-left and bottom its top-right, where the panel's top-left goes.
-            Vector3 right = corners[1];
-            Vector3 bottom = corners[2];
-            panel.position = bottom;
+            // World corners run bottom-left, top-left, top-right, bottom-right; the panel's
+            // top-left goes at the slot's top-right.
+            Vector3 topLeft = corners[1];
+            Vector3 topRight = corners[2];
+            panel.position = topRight;
 
             // ...and held inside the screen, like every popup here: an item near the
             // bottom or right would otherwise lose its own row to the edge.
@@ -300,14 +300,14 @@ namespace SortByQoL
             if (canvas == null) return;
             panel.GetWorldCorners(corners);
             float width = corners[2].x - corners[1].x;
-            float right2 = corners[2].x, bottom2 = corners[0].y;
+            float panelRight = corners[2].x, panelBottom = corners[0].y;
             ((RectTransform)canvas.rootCanvas.transform).GetWorldCorners(corners);
             Vector3 at = panel.position;
             // Past the canvas's right edge, the panel moves to the slot's left side, ending at the
             // slot's left x; past the bottom, it is raised by just the overshoot. Top and left are
             // not checked.
-            if (right2 > corners[2].x) at.x = right.x - width;
-            if (bottom2 < corners[0].y) at.y += corners[0].y - bottom2;
+            if (panelRight > corners[2].x) at.x = topLeft.x - width;
+            if (panelBottom < corners[0].y) at.y += corners[0].y - panelBottom;
             panel.position = at;
         }
 

@@ -96,13 +96,13 @@ namespace SortByQoL
       RectTransform craft = (RectTransform)gui.m_craftButton.transform;
       // Read before any narrowing, since shrunk was just reset and Draw narrows from this value.
       craftOffset = craft.offsetMax;
-      Transform barlay = craft.parent;
+      Transform bar = craft.parent;
 
-      minus = Buttons.Copy(gui, barlay, "SBQ_Less", "-", () => Change(gui, -1));
-      plus  = Buttons.Copy(gui, barlay, "SBQ_More", "+", () => Change(gui, 1));
+      minus = Buttons.Copy(gui, bar, "SBQ_Less", "-", () => Change(gui, -1));
+      plus  = Buttons.Copy(gui, bar, "SBQ_More", "+", () => Change(gui, 1));
 
       // the amount is its own label, not a button
-      number = UnityEngine.Object.Instantiate(minus.GetComponentInChildren<TMP_Text>(true).gameObject, barlay).GetComponent<TMP_Text>();
+      number = UnityEngine.Object.Instantiate(minus.GetComponentInChildren<TMP_Text>(true).gameObject, bar).GetComponent<TMP_Text>();
       number.name = "SBQ_Count";
       number.alignment = TextAlignmentOptions.Center;
       number.raycastTarget = false;
@@ -220,10 +220,10 @@ namespace SortByQoL
       // freed space. corners[0] is bottom-left and corners[2] is top-right, and y is the midpoint
       // of the two.
       craft.GetWorldCorners(corners);
-      Vector3 left0 = craft.parent.InverseTransformPoint(corners[0]);
-      Vector3 right = craft.parent.InverseTransformPoint(corners[2]);
-      float x = right.x + 6f;
-      float y = (left0.y + right.y) / 2f;
+      Vector3 bottomLeft = craft.parent.InverseTransformPoint(corners[0]);
+      Vector3 topRight = craft.parent.InverseTransformPoint(corners[2]);
+      float x = topRight.x + 6f;
+      float y = (bottomLeft.y + topRight.y) / 2f;
       minus.transform.localPosition = new Vector3(x, y);
       number.transform.localPosition = new Vector3(x + Side + Gap, y);
       // Plus begins at x + 36 + 4 + 40 + 4 = x + 84, after minus, a gap, the number and a gap.

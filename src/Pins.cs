@@ -92,11 +92,11 @@ namespace SortByQoL
       if (existing != null)
       {
         // the card may show another recipe since, so the tint and the nail's recipe are set again
-        Image image0 = existing.GetComponent<Image>();
-        if (image0 != null) image0.color = Has(e.Recipe) ? Pinned : Faint;
-        Button b0 = existing.GetComponent<Button>();
+        Image nailImage = existing.GetComponent<Image>();
+        if (nailImage != null) nailImage.color = Has(e.Recipe) ? Pinned : Faint;
+        Button nailButton = existing.GetComponent<Button>();
         Recipe shown = e.Recipe;
-        if (b0 != null) { b0.onClick.RemoveAllListeners(); b0.onClick.AddListener(() => { Toggle(shown); Drawer.Rebuild(); }); }
+        if (nailButton != null) { nailButton.onClick.RemoveAllListeners(); nailButton.onClick.AddListener(() => { Toggle(shown); Drawer.Rebuild(); }); }
         return;
       }
 

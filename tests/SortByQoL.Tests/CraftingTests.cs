@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SortByQoL.Tests
 {
-    /// <summary>The crafting panel's jobs, at the workbench of the host's world.</summary>
+    /// <summary>The crafting panel's features, at the workbench of the host's world.</summary>
     public class CraftingTests : WorldTest
     {
         private List<string> Listed() => world.Gui.m_availableRecipes.Select(r => r.Recipe.name.Substring(7)).ToList();

@@ -23,7 +23,7 @@ namespace SortByQoL.Tests
     [BepInPlugin("example.mods.equipmentandquickslots", "Equipment and Quick Slots", "1.0.0")]
     public class QuickSlotsPlugin : BaseUnityPlugin { }
 
-    /// <summary>The inventory's jobs, with the chest beside the player open.</summary>
+    /// <summary>The inventory's buttons, keys, marks and trash can, with the chest beside the player open.</summary>
     public class InventoryTests : WorldTest
     {
         public InventoryTests()
