@@ -213,7 +213,7 @@ namespace SortByQoL
 
       // The player-side restock and quick-stack squares appear only when no container is open, the
       // range is above zero and Moving reports nearby use as allowed.
-      bool helping = gui.m_currentContainer == null && SortByQoLPlugin.Range.Value > 0f
+      bool helping = gui.m_currentContainer == null && SortByQoLPlugin.NearbyRange.Value > 0f
                      && Moving.NearbyAllowed;
       Show(miniRestock, helping);
       Show(miniStack, helping);

@@ -27,7 +27,7 @@ namespace SortByQoL
                 SortByQoLPlugin.CraftableFirst, SortByQoLPlugin.RecipePins, SortByQoLPlugin.MultiOn,
                 SortByQoLPlugin.AutoRepair, SortByQoLPlugin.CraftFromChests, SortByQoLPlugin.BuildFromChests,
                 SortByQoLPlugin.CraftRange));
-            result.Add(Category("Inventory", SortByQoLPlugin.ButtonsOn, SortByQoLPlugin.TrashOn, SortByQoLPlugin.Range));
+            result.Add(Category("Inventory", SortByQoLPlugin.ButtonsOn, SortByQoLPlugin.TrashOn, SortByQoLPlugin.NearbyRange));
             result.Add(Category("Chests", SortByQoLPlugin.ChestFilterOn, SortByQoLPlugin.SharedOn,
                 SortByQoLPlugin.AutofillOn, SortByQoLPlugin.AutofillRange, SortByQoLPlugin.AutofillSeconds));
             result.Add(Category("Stacks and stations", SortByQoLPlugin.StacksOn, SortByQoLPlugin.StackTimes,

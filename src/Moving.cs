@@ -238,7 +238,7 @@ namespace SortByQoL
             }
             // Range comes from the plugin configuration; a value of zero or below disables the
             // scan.
-            var range = SortByQoLPlugin.Range.Value;
+            var range = SortByQoLPlugin.NearbyRange.Value;
             if (range <= 0)
             {
                 return found;

@@ -37,7 +37,7 @@ namespace SortByQoL
         internal static ConfigEntry<bool> AutoRepair;
         internal static ConfigEntry<bool> HighestFirst;
         internal static ConfigEntry<bool> CraftableFirst;
-        internal static ConfigEntry<float> Range;
+        internal static ConfigEntry<float> NearbyRange;
         internal static ConfigEntry<bool> FilterDrawer;
         internal static ConfigEntry<bool> SearchBox;
         internal static ConfigEntry<bool> RecipePins;
@@ -101,7 +101,7 @@ namespace SortByQoL
                 "groups (the vanilla habit). Off = the sort groups come first.");
             // The range is enforced by BepInEx: a value outside it is clamped, so 150 in the file
             // reads as 100.
-            Range = Config.Bind("Inventory", "NearbyRange", 10.0f,
+            NearbyRange = Config.Bind("Inventory", "NearbyRange", 10.0f,
                 new ConfigDescription(
                     "How far (metres) Quick Stack and Restock reach for chests " +
                     "when no chest is open. 0 = nearby chests are not used.",
