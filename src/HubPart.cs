@@ -14,7 +14,7 @@ namespace SortByQoL
     {
         internal static void Register()
         {
-            ObriNia.HubSettings.Register("welbevik.sortbyqol", "SortByQoL",
+            ObriNia.HubSettings.Register(SortByQoLPlugin.Id, "SortByQoL",
                 Categories, Locked, Note);
         }
 

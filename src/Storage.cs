@@ -100,11 +100,10 @@ namespace SortByQoL
 
         internal static void Attach(Container box)
         {
-            // The name must match HandRpc, which Payable invokes; unregistering first keeps one
-            // handler however often Attach runs.
-            const string rpc = "SortByQoL_Handover";
-            box.m_nview.Unregister(rpc);
-            box.m_nview.Register(rpc, (long to) => Hand(box, to));
+            // Payable invokes HandRpc; unregistering first keeps one handler however often Attach
+            // runs.
+            box.m_nview.Unregister(HandRpc);
+            box.m_nview.Register(HandRpc, (long to) => Hand(box, to));
         }
 
         private static void Hand(Container box, long to)
@@ -174,7 +173,7 @@ namespace SortByQoL
         {
             // A requirement without an item never counts. Away from a station only non-upgrader
             // resources count; at one, only those whose upgrader flag matches the station's.
-            if (!(bool)requirement.m_resItem)
+            if (!requirement.m_resItem)
                 return false;
             if (station == null)
                 return !requirement.m_upgraderResource;
@@ -437,7 +436,7 @@ namespace SortByQoL
             {
                 // Runs only when vanilla showed the element and the matching toggle, crafting or
                 // building, is on.
-                if (!__result || player == null || player != Player.m_localPlayer || (craft ? !Crafting : !Building) || req == null || !(bool)req.m_resItem)
+                if (!__result || player == null || player != Player.m_localPlayer || (craft ? !Crafting : !Building) || req == null || !req.m_resItem)
                     return;
                 int need = req.GetAmount(quality) * craftMultiplier;
                 string name = req.m_resItem.m_itemData.m_shared.m_name;
